@@ -1,0 +1,262 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO.Ports;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading;
+using System.Threading.Tasks;
+using AlreDex.Desktop.Models;
+
+namespace AlreDex.Desktop.Services
+{
+    public partial class ScoreboardProtocolService : IDisposable
+    {
+        /// <summary>
+        /// Known TCP ports tried for a console link; the order sets which one is tried first.
+        /// </summary>
+        private static readonly int[] CommonConsolePorts = { 4001, 10001, 9000 };
+        /// <summary>
+        /// Baud rates cycled through when SerialAutoBaud is on, from slowest to fastest.
+        /// </summary>
+        private static readonly int[] AutoBaudRates = { 9600, 19200, 38400, 57600, 115200 };
+
+        /// <summary>
+        /// Builds the settings node that ImportConfigFromJsonElement reads back. Keys must match
+        /// the import names exactly, and enums are written as names so a reorder of enum members
+        /// does not change saved files.
+        /// </summary>
+        public JsonObject ExportConfigToJsonNode()
+        {
+            var mappingsNode = new JsonObject();
+            // Only fields currently active are saved, so mappings of fields outside the active
+            // mode are dropped on export.
+            foreach (var f in ActiveFields)
+            {
+                mappingsNode[f.Key] = f.VmixFieldName;
+            }
+
+            var rulesNode = new JsonObject();
+            foreach (var r in CustomRules)
+            {
+                rulesNode[r.Key] = new JsonObject
+                {
+                    ["offset"] = r.Value.StartOffset,
+                    ["length"] = r.Value.Length,
+                    ["mode"] = r.Value.Mode.ToString()
+                };
+            }
+
+            return new JsonObject
+            {
+                ["active_mode"] = ActiveMode.ToString(),
+                ["sport_branch"] = SportBranch.ToString(),
+                ["transport_type"] = TransportType.ToString(),
+                ["serial_port"] = ComPortName,
+                ["baud_rate"] = BaudRate,
+                ["serial_rts"] = SerialAssertRts,
+                ["serial_auto_baud"] = SerialAutoBaud,
+                ["network_host"] = NetworkHost,
+                ["network_port"] = NetworkPort,
+                ["bin40_verify_checksum"] = Binary40Config.VerifyXorChecksum,
+                ["bin40_penalty_p_to_5"] = Binary40Config.ConvertPenaltyPTo5,
+                ["bin40_timeout_in_main"] = Binary40Config.ShowTimeoutClockInMainTime,
+                ["bin40_bonus_symbol"] = Binary40Config.FormatBonusAsSymbol,
+                ["ascii_trim_scores"] = AsciiConfig.TrimLeadingZerosOnScores,
+                ["ascii_trim_mins"] = AsciiConfig.TrimLeadingZeroOnMinutes,
+                ["ascii_last_min_dot"] = AsciiConfig.FormatLastMinuteWithDot,
+                ["ascii_hide_shot_aa"] = AsciiConfig.HideShotClockWhenAA,
+                ["ascii_hold_timeout_blink"] = AsciiConfig.HoldTimeoutValueOnBlink,
+                ["ascii_period_ordinal"] = AsciiConfig.FormatPeriodWithOrdinal,
+                ["fiba_tenths_last_min"] = FibaConfig.ShowTenthsInLastMinute,
+                ["fiba_shot_tenths"] = FibaConfig.ShowShotClockTenthsUnder5Sec,
+                ["fiba_hide_shot_zero"] = FibaConfig.HideShotClockWhenStateZero,
+                ["fiba_include_players"] = FibaConfig.IncludePlayerRosters,
+                ["fiba_timeout_in_main"] = FibaConfig.UseTimeoutClockInMainTimeWhenActive,
+                ["field_mappings"] = mappingsNode,
+                ["custom_rules"] = rulesNode
+            };
+        }
+
+        /// <summary>
+        /// Expects the node built by ExportConfigToJsonNode under a "protocol_config" property of
+        /// root. A missing or non-object section leaves every setting unchanged, and each key is
+        /// applied only when present and of the right JSON kind.
+        /// </summary>
+        public void ImportConfigFromJsonElement(JsonElement root)
+        {
+            if (!root.TryGetProperty("protocol_config", out var config) || config.ValueKind != JsonValueKind.Object)
+                return;
+
+            // Sport branch is applied before the mode, because SetMode below may build
+            // ActiveFields from it.
+            if (config.TryGetProperty("sport_branch", out var spVal) &&
+                Enum.TryParse<ScoreboardSportBranch>(spVal.GetString(), true, out var sp))
+            {
+                SportBranch = sp;
+            }
+
+            if (config.TryGetProperty("custom_rules", out var rulesProp) && rulesProp.ValueKind == JsonValueKind.Object)
+            {
+                // Rules are replaced as a whole only when the section is present; an empty object
+                // clears all rules.
+                CustomRules.Clear();
+                foreach (var prop in rulesProp.EnumerateObject())
+                {
+                    if (prop.Value.ValueKind != JsonValueKind.Object) continue;
+                    int offset = ExtractInt(prop.Value, "offset", 0);
+                    // A rule missing its numbers falls back to offset 0 and length 2; the values
+                    // are not range-checked here.
+                    int len = ExtractInt(prop.Value, "length", 2);
+                    // An unparsable mode leaves extMode at the enum default rather than
+                    // AsciiBytes, because TryParse zeroes its out value on failure.
+                    Enum.TryParse<CustomFieldExtractMode>(ExtractString(prop.Value, "mode", "AsciiBytes"), true, out var extMode);
+                    CustomRules[prop.Name] = new CustomProtocolFieldRule
+                    {
+                        FieldKey = prop.Name,
+                        StartOffset = offset,
+                        Length = len,
+                        Mode = extMode
+                    };
+                }
+            }
+
+            if (config.TryGetProperty("transport_type", out var transVal) &&
+                Enum.TryParse<ProtocolTransportType>(transVal.GetString(), true, out var transType))
+            {
+                TransportType = transType;
+            }
+            if (config.TryGetProperty("serial_port", out var portVal))
+            {
+                var port = portVal.GetString();
+                // Empty or blank strings keep the current port, so a blank saved value cannot wipe
+                // a working one.
+                if (!string.IsNullOrWhiteSpace(port)) ComPortName = port;
+            }
+            // Non-integer or out-of-range numbers are ignored and keep the current baud rate.
+            if (config.TryGetProperty("baud_rate", out var brVal) && brVal.TryGetInt32(out int br))
+            {
+                BaudRate = br;
+            }
+            // Booleans are checked by ValueKind first because GetBoolean throws on any other kind.
+            if (config.TryGetProperty("serial_auto_baud", out var ab) && (ab.ValueKind == JsonValueKind.True || ab.ValueKind == JsonValueKind.False))
+            {
+                SerialAutoBaud = ab.GetBoolean();
+            }
+            if (config.TryGetProperty("network_host", out var nhVal))
+            {
+                var host = nhVal.GetString();
+                if (!string.IsNullOrWhiteSpace(host)) NetworkHost = host;
+            }
+            if (config.TryGetProperty("network_port", out var npVal) && npVal.TryGetInt32(out int np))
+            {
+                NetworkPort = np;
+            }
+            if (config.TryGetProperty("bin40_verify_checksum", out var v40vc) && (v40vc.ValueKind == JsonValueKind.True || v40vc.ValueKind == JsonValueKind.False))
+                Binary40Config.VerifyXorChecksum = v40vc.GetBoolean();
+            if (config.TryGetProperty("bin40_penalty_p_to_5", out var v40pp) && (v40pp.ValueKind == JsonValueKind.True || v40pp.ValueKind == JsonValueKind.False))
+                Binary40Config.ConvertPenaltyPTo5 = v40pp.GetBoolean();
+            if (config.TryGetProperty("bin40_timeout_in_main", out var v40tm) && (v40tm.ValueKind == JsonValueKind.True || v40tm.ValueKind == JsonValueKind.False))
+                Binary40Config.ShowTimeoutClockInMainTime = v40tm.GetBoolean();
+            if (config.TryGetProperty("bin40_bonus_symbol", out var v40bs) && (v40bs.ValueKind == JsonValueKind.True || v40bs.ValueKind == JsonValueKind.False))
+                Binary40Config.FormatBonusAsSymbol = v40bs.GetBoolean();
+            if (config.TryGetProperty("ascii_trim_scores", out var va1) && (va1.ValueKind == JsonValueKind.True || va1.ValueKind == JsonValueKind.False))
+                AsciiConfig.TrimLeadingZerosOnScores = va1.GetBoolean();
+            if (config.TryGetProperty("ascii_trim_mins", out var va2) && (va2.ValueKind == JsonValueKind.True || va2.ValueKind == JsonValueKind.False))
+                AsciiConfig.TrimLeadingZeroOnMinutes = va2.GetBoolean();
+            if (config.TryGetProperty("ascii_last_min_dot", out var va3) && (va3.ValueKind == JsonValueKind.True || va3.ValueKind == JsonValueKind.False))
+                AsciiConfig.FormatLastMinuteWithDot = va3.GetBoolean();
+            if (config.TryGetProperty("ascii_hide_shot_aa", out var va4) && (va4.ValueKind == JsonValueKind.True || va4.ValueKind == JsonValueKind.False))
+                AsciiConfig.HideShotClockWhenAA = va4.GetBoolean();
+            if (config.TryGetProperty("ascii_hold_timeout_blink", out var va5) && (va5.ValueKind == JsonValueKind.True || va5.ValueKind == JsonValueKind.False))
+                AsciiConfig.HoldTimeoutValueOnBlink = va5.GetBoolean();
+            if (config.TryGetProperty("ascii_period_ordinal", out var va6) && (va6.ValueKind == JsonValueKind.True || va6.ValueKind == JsonValueKind.False))
+                AsciiConfig.FormatPeriodWithOrdinal = va6.GetBoolean();
+            if (config.TryGetProperty("fiba_tenths_last_min", out var vf1) && (vf1.ValueKind == JsonValueKind.True || vf1.ValueKind == JsonValueKind.False))
+                FibaConfig.ShowTenthsInLastMinute = vf1.GetBoolean();
+            if (config.TryGetProperty("fiba_shot_tenths", out var vf2) && (vf2.ValueKind == JsonValueKind.True || vf2.ValueKind == JsonValueKind.False))
+                FibaConfig.ShowShotClockTenthsUnder5Sec = vf2.GetBoolean();
+            if (config.TryGetProperty("fiba_hide_shot_zero", out var vf3) && (vf3.ValueKind == JsonValueKind.True || vf3.ValueKind == JsonValueKind.False))
+                FibaConfig.HideShotClockWhenStateZero = vf3.GetBoolean();
+            if (config.TryGetProperty("fiba_include_players", out var vf4) && (vf4.ValueKind == JsonValueKind.True || vf4.ValueKind == JsonValueKind.False))
+                FibaConfig.IncludePlayerRosters = vf4.GetBoolean();
+            if (config.TryGetProperty("fiba_timeout_in_main", out var vf5) && (vf5.ValueKind == JsonValueKind.True || vf5.ValueKind == JsonValueKind.False))
+                FibaConfig.UseTimeoutClockInMainTimeWhenActive = vf5.GetBoolean();
+            if (config.TryGetProperty("serial_rts", out var rts) && (rts.ValueKind == JsonValueKind.True || rts.ValueKind == JsonValueKind.False))
+                SerialAssertRts = rts.GetBoolean();
+
+            if (config.TryGetProperty("active_mode", out var amVal) &&
+                Enum.TryParse<ScoreboardDataSourceMode>(amVal.GetString(), true, out var mode))
+            {
+                // SetMode may reset BaudRate to a mode default, so the imported rate is saved and
+                // restored around the call.
+                int currBaud = BaudRate;
+                // The mode is set late so the transport and format settings above are already in
+                // place, and so ActiveFields exists for the mappings below.
+                SetMode(mode);
+                BaudRate = currBaud;
+            }
+
+            // Mappings must follow SetMode: they only update fields that exist in the new
+            // ActiveFields, matched case-insensitively. Unknown keys are skipped.
+            if (config.TryGetProperty("field_mappings", out var mapsProp) && mapsProp.ValueKind == JsonValueKind.Object)
+            {
+                foreach (var prop in mapsProp.EnumerateObject())
+                {
+                    var up = ActiveFields.FirstOrDefault(x => string.Equals(x.Key, prop.Name, StringComparison.OrdinalIgnoreCase));
+                    if (up != null)
+                    {
+                        // GetString throws if a mapping value is not a string or null.
+                        var val = prop.Value.GetString();
+                        if (!string.IsNullOrWhiteSpace(val)) up.VmixFieldName = val;
+                    }
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            StopTransportListener();
+        }
+
+        /// <summary>TCP Server 多客户端循环体。</summary>
+        private async Task AcceptTcpClientsLoopAsync(TcpListener listener, CancellationToken ct)
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                TcpClient? client = null;
+                try
+                {
+                    client = await listener.AcceptTcpClientAsync(ct);
+                }
+                catch
+                {
+                    // Accept failures other than cancellation are retried after a 500 ms pause, so
+                    // one bad accept does not end the listener.
+                    if (ct.IsCancellationRequested) break;
+                    await DelayQuietlyAsync(500, ct);
+                    continue;
+                }
+
+                // 接管新客户端：先原子替换 _activeTcpClient 再 Dispose 旧连接，最后起读取管线。
+                try
+                {
+                    // The exchange makes the new client visible before the old one is disposed, so
+                    // a reader never sees a disposed active client.
+                    var oldClient = Interlocked.Exchange(ref _activeTcpClient, client);
+                    try { oldClient?.Dispose(); } catch { }
+                }
+                catch { }
+                // Stream state is reset so partial frames from the old client are not joined to
+                // bytes from the new one.
+                ResetStreamState();
+                // Fire-and-forget: the loop goes straight back to accepting, and the read task
+                // gets the same token so it stops with the listener.
+                _ = Task.Run(() => ServeTcpClientAsync(client, ct), ct);
+            }
+        }
+    }
+}
