@@ -363,7 +363,7 @@ namespace AlreDex.Desktop
                     channel.ConsecutiveFailures = 0;
                     channel.LastStatus = $"OK ({_firebaseLive.LastWriteMs} ms)";
                 }
-                else if (_firebaseLive.Status is FirebaseLiveStatus.Paused or FirebaseLiveStatus.Error)
+                else if (_firebaseLive.Status is FirebaseLiveStatus.Retrying or FirebaseLiveStatus.AccessDenied)
                 {
                     channel.ConsecutiveFailures = 1;
                     channel.LastStatus = FirebaseSetupWindow.StatusText(_firebaseLive);
@@ -390,7 +390,7 @@ namespace AlreDex.Desktop
 
             // A forced push always uses 1 Hz. Simulation mode observes at 3 Hz, since its values
             // change every clock tick, and every other source uses 1 Hz.
-            int writeHz = forceImmediate ? 1 : (_protocolService.ActiveMode == ScoreboardDataSourceMode.SimulationVirtual ? 3 : 1);
+            int writeHz = forceImmediate ? 1 : ((_protocolService.ActiveMode == ScoreboardDataSourceMode.CameraOcr ? _captureManager.IsSimulationSource : _protocolService.TransportType == ProtocolTransportType.Simulation) ? 3 : 1);
             var preFormattedPrefix = _protocolService.SportBranch.ToString();
             _firebaseLive.Observe(fields, _protocolService.ReadClockRunningFlag(fields), writeHz, preFormattedPrefix);
         }

@@ -162,7 +162,7 @@ namespace AlreDex.Desktop
                 else _simShotClock = 24; // reset shot clock
                 
                 // In protocol mode with the simulation transport, drive the simulated protocol state
-                if (_protocolService.ActiveMode != ScoreboardProtocolMode.CameraOcrOnly && _protocolService.TransportType == ScoreboardTransportType.Simulation)
+                if (_protocolService.ActiveMode != ScoreboardDataSourceMode.CameraOcr && _protocolService.TransportType == ProtocolTransportType.Simulation)
                 {
                     _protocolService.UpdateSimulationState(_simTotalSeconds, _simShotClock, _simHomeScore, _simAwayScore, _simPeriod, TxtHomeTeamName?.Text ?? "DRATEBEX SPOR", TxtAwayTeamName?.Text ?? "ANADOLU SK");
                 }
@@ -178,8 +178,8 @@ namespace AlreDex.Desktop
             {
                 // Explicitly enabled simulation outputs override every other check.
                 if (_simulationOutputsEnabled) return true; // simulation outputs explicitly enabled
-                if (_protocolService.ActiveMode != ScoreboardProtocolMode.CameraOcrOnly)
-                    return _protocolService.TransportType != ScoreboardTransportType.Simulation && _protocolService.HasLiveData;
+                if (_protocolService.ActiveMode != ScoreboardDataSourceMode.CameraOcr)
+                    return _protocolService.TransportType != ProtocolTransportType.Simulation && _protocolService.HasLiveData;
                 // In camera mode anything but the simulation source may go on air, even while it
                 // has no signal.
                 return !_captureManager.IsSimulationSource;
@@ -189,7 +189,7 @@ namespace AlreDex.Desktop
         /// <summary>Camera OCR source that is no longer delivering frames
         /// (active capture, but the feed went away or timed out).</summary>
         private bool IsCameraSourceWithoutSignal =>
-            _protocolService.ActiveMode == ScoreboardProtocolMode.CameraOcrOnly
+            _protocolService.ActiveMode == ScoreboardDataSourceMode.CameraOcr
             && !_captureManager.IsSimulationSource
             && !_captureManager.HasSignal;
 
@@ -206,7 +206,7 @@ namespace AlreDex.Desktop
             }
 
             // The status badge reflects the source that is actually delivering values.
-            if (_protocolService.ActiveMode == ScoreboardProtocolMode.CameraOcrOnly && TxtActiveCaptureSummary != null)
+            if (_protocolService.ActiveMode == ScoreboardDataSourceMode.CameraOcr && TxtActiveCaptureSummary != null)
             {
                 string cameraStatus = noSignal ? I18nService.T("capture.status_no_signal") : _captureManager.ActiveSourceSummary;
                 if (!string.IsNullOrEmpty(cameraStatus) && TxtActiveCaptureSummary.Text != cameraStatus)
@@ -214,7 +214,7 @@ namespace AlreDex.Desktop
             }
 
             // Update Live Console tab protocol status badge
-            if (_protocolService.ActiveMode != ScoreboardProtocolMode.CameraOcrOnly)
+            if (_protocolService.ActiveMode != ScoreboardDataSourceMode.CameraOcr)
             {
                 string linkStatus = _protocolService.GetLinkStatusText();
                 if (TxtActiveCaptureSummary != null && TxtActiveCaptureSummary.Text != linkStatus) TxtActiveCaptureSummary.Text = linkStatus;
@@ -225,7 +225,7 @@ namespace AlreDex.Desktop
             }
 
             // Camera board-shift detection applies to OCR sources only.
-            bool boardMoved = _protocolService.ActiveMode == ScoreboardProtocolMode.CameraOcrOnly
+            bool boardMoved = _protocolService.ActiveMode == ScoreboardDataSourceMode.CameraOcr
                               && !noSignal && _boardShift.Moved;
             if (boardMoved != _reportedBoardMoved)
             {
@@ -250,7 +250,7 @@ namespace AlreDex.Desktop
                 if (boardMoved) baseText = I18nService.T("ocr.board_moved") + " | " + baseText;
                 if (noSignal)
                 {
-                    string sigKey = _protocolService.ActiveMode == ScoreboardProtocolMode.CameraOcrOnly
+                    string sigKey = _protocolService.ActiveMode == ScoreboardDataSourceMode.CameraOcr
                         ? "capture.status_no_signal"
                         : "protocol.status_no_data";
                     baseText = I18nService.T(sigKey) + " | " + baseText;
@@ -272,7 +272,7 @@ namespace AlreDex.Desktop
             // Protocol updates are ignored while unlicensed and in camera mode, where the frame
             // timer supplies values instead.
             if (!_licenseMonitor.Allowed) return;
-            if (_protocolService.ActiveMode == ScoreboardProtocolMode.CameraOcrOnly) return;
+            if (_protocolService.ActiveMode == ScoreboardDataSourceMode.CameraOcr) return;
 
             // Protocol packet readouts
             if (TxtProtocolRawPacketInput != null && !TxtProtocolRawPacketInput.IsKeyboardFocusWithin)
@@ -350,7 +350,7 @@ namespace AlreDex.Desktop
 
             // Protocol modes bypass capture and OCR entirely and only dispatch the link's fields,
             // with the preview throttled to one refresh per 500 ms.
-            if (_protocolService.ActiveMode != ScoreboardProtocolMode.CameraOcrOnly)
+            if (_protocolService.ActiveMode != ScoreboardDataSourceMode.CameraOcr)
             {
                 // Dispatch protocols output continuously
                 if (CurrentValuesMayGoOnAir)

@@ -375,7 +375,7 @@ namespace AlreDex.Desktop
             _simulationOutputsEnabled = true;
             // Outside simulation mode, stopping only halts the protocol transport and switches to
             // simulated data; the capture manager is not touched.
-            if (_protocolService.ActiveMode != ScoreboardDataSourceMode.Simulation)
+            if (_protocolService.ActiveMode != ScoreboardDataSourceMode.CameraOcr)
             {
                 _protocolService.StopTransport();
                 _protocolService.TransportType = ProtocolTransportType.Simulation;
@@ -400,7 +400,7 @@ namespace AlreDex.Desktop
 
         private void BtnStartCapture_Click(object sender, RoutedEventArgs e)
         {
-            StartSelectedSource(runValidation: true);
+            StartSelectedSource(interactive: true);
         }
 
         private void ResumeSavedSourceOnStartup()
@@ -410,7 +410,7 @@ namespace AlreDex.Desktop
             if (!_savedSessionLoaded) return;
             try
             {
-                if (_protocolService.ActiveMode != ScoreboardDataSourceMode.Simulation)
+                if (_protocolService.ActiveMode != ScoreboardDataSourceMode.CameraOcr)
                 {
                     // A protocol mode with a simulated transport has nothing to open, so it
                     // returns without starting a listener.
@@ -427,7 +427,7 @@ namespace AlreDex.Desktop
                 // other saved source is started without validation.
                 if (!(RbInputSimulation.IsChecked == true && string.IsNullOrWhiteSpace(TxtCaptureStreamUrl.Text)))
                 {
-                    StartSelectedSource(runValidation: false);
+                    StartSelectedSource(interactive: false);
                 }
             }
             catch (Exception ex)

@@ -44,7 +44,7 @@ public partial class MainWindow
     /// </summary>
     private void BtnResetVmixFieldMappings_Click(object sender, RoutedEventArgs e)
     {
-        if (_protocolService.ActiveMode != AlreDex.Desktop.Services.ScoreboardProtocolMode.ExternalXmlFile)
+        if (_protocolService.ActiveMode != AlreDex.Desktop.Services.ScoreboardDataSourceMode.CameraOcr)
         {
             // Reset all active protocol fields to "FieldName.Text"
             foreach (var p in _protocolService.ActiveFields)
@@ -179,8 +179,8 @@ public partial class MainWindow
             ["HomeName"] = TxtHomeTeamName.Text,
             ["AwayName"] = TxtAwayTeamName.Text
         };
-        ObserveForFirebase(testFields, manual: true);
-        await _outputService.DispatchIfNeededAsync(testFields, manual: true);
+        ObserveForFirebase(testFields, forceImmediate: true);
+        await _outputService.DispatchIfNeededAsync(testFields, forceSend: true);
         RefreshOutputsListUi();
         UpdateLiveOutputPreviewText(testFields);
     }
@@ -200,8 +200,8 @@ public partial class MainWindow
             ["HomeName"] = "",
             ["AwayName"] = ""
         };
-        ObserveForFirebase(emptyFields, manual: true);
-        await _outputService.DispatchIfNeededAsync(emptyFields, manual: true);
+        ObserveForFirebase(emptyFields, forceImmediate: true);
+        await _outputService.DispatchIfNeededAsync(emptyFields, forceSend: true);
         RefreshOutputsListUi();
         UpdateLiveOutputPreviewText(emptyFields);
     }
@@ -212,9 +212,9 @@ public partial class MainWindow
     /// For ExternalXmlFile, values start from the big display boxes, and OCR values overwrite them
     /// unless blank or starting with "[".
     /// </summary>
-    private Dictionary<string, string> BuildCurrentOutputFieldsDictionary(Dictionary<string, string>? ocrRecognized)
+    private Dictionary<string, string> BuildCurrentOutputFieldsDictionary(Dictionary<string, string>? ocrRecognized = null)
     {
-        if (_protocolService.ActiveMode != AlreDex.Desktop.Services.ScoreboardProtocolMode.ExternalXmlFile)
+        if (_protocolService.ActiveMode != AlreDex.Desktop.Services.ScoreboardDataSourceMode.CameraOcr)
         {
             var dict = ocrRecognized ?? _protocolService.GetActiveFieldsDictionary();
             if (!dict.ContainsKey("HomeName") || string.IsNullOrWhiteSpace(dict["HomeName"]))

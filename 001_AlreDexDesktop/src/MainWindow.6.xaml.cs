@@ -221,7 +221,7 @@ namespace AlreDex.Desktop
                 {
                     ApplySelectedInputRadioId(selectedId);
                 }
-                else if (_protocolService.ActiveMode != ScoreboardDataSourceMode.LocalDevice)
+                else if (_protocolService.ActiveMode != ScoreboardDataSourceMode.CameraOcr)
                 {
                     // Modes without a case here fall through to "local_device".
                     string id = "local_device";

@@ -13,7 +13,7 @@ using System.Windows.Threading;
 
 namespace AlreDex.Desktop
 {
-    public partial class MainWindow : Window
+    public partial class MainWindow : System.Windows.Window
     {
         // Toolbar handlers
         // The toggle shows the theme the action would switch to — never the current theme.

@@ -33,7 +33,7 @@ namespace AlreDex.Desktop
             // caption follows _protocolService.ActiveMode. Any mode other than None counts as
             // protocol, so switching the mode without re-running this leaves the old caption
             // showing.
-            BtnNavTab2.Content = _protocolService.ActiveMode != GameProtocolMode.None ? I18nService.T("tabs.tab2_protocol_fields") : I18nService.T("tabs.tab2_ocr_digits");
+            BtnNavTab2.Content = _protocolService.ActiveMode != ScoreboardDataSourceMode.CameraOcr ? I18nService.T("tabs.tab2_protocol_fields") : I18nService.T("tabs.tab2_ocr_digits");
             BtnNavTab3.Content = I18nService.T("tabs.tab3_outputs") ?? "";
             BtnNavTab4.Content = I18nService.T("tabs.tab4_live_console") ?? "";
             BtnNavTab5.Content = I18nService.T("tabs.tab5_license_system") ?? "";
@@ -268,7 +268,7 @@ namespace AlreDex.Desktop
             BtnStopCapture.Content = I18nService.T("capture.btn_start_simulation");
             // The start button names either a console connection or a video capture. It uses the
             // same rule as the second tab: any protocol mode other than None.
-            BtnStartCapture.Content = _protocolService.ActiveMode != GameProtocolMode.None ? I18nService.T("protocol.btn_start_connection") : I18nService.T("capture.btn_start_capture");
+            BtnStartCapture.Content = _protocolService.ActiveMode != ScoreboardDataSourceMode.CameraOcr ? I18nService.T("protocol.btn_start_connection") : I18nService.T("capture.btn_start_capture");
 
             // The summary text comes from the capture manager and is left untranslated. The only
             // exception is simulation with no source summary: a null or empty summary would leave

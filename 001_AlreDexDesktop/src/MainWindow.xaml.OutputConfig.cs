@@ -24,7 +24,7 @@ namespace AlreDex.Desktop
         private void StartSelectedSource(bool interactive)
         {
             bool started;
-            if (_protocolService.ActiveMode != ProtocolMode.VisionOcr)
+            if (_protocolService.ActiveMode != ScoreboardDataSourceMode.CameraOcr)
             {
                 string? protocolCheckError = ValidateProtocolConnection();
                 if (protocolCheckError != null)
@@ -40,7 +40,7 @@ namespace AlreDex.Desktop
                 _simulationOutputsEnabled = false;
                 // The service must take the host and port now shown in the UI before the listener
                 // starts. Otherwise it would bind with the previous settings.
-                SyncProtocolServiceConnectionFromUi(updateStatus: true);
+                SyncProtocolServiceConnectionFromUi(forceHardwareTransport: true);
                 var (ok, message) = _protocolService.StartTransportListener();
                 started = ok;
 
@@ -188,7 +188,7 @@ namespace AlreDex.Desktop
             // The index is clamped to 0..14, so an empty selection (-1) is read as type 0 rather
             // than an undefined enum value.
             var typeSelected = (ScoreboardOutputType)Math.Clamp(CmbOutputType.SelectedIndex, 0, 14);
-            bool isFileBased = (typeSelected == ScoreboardOutputType.SingleTxtAppendRows ||
+            bool isFileBased = (typeSelected == ScoreboardOutputType.TxtFile ||
                                 typeSelected == ScoreboardOutputType.MultipleTxtFiles ||
                                 typeSelected == ScoreboardOutputType.XmlFile ||
                                 typeSelected == ScoreboardOutputType.CsvFile);
@@ -259,10 +259,10 @@ namespace AlreDex.Desktop
             }
 
             if (PanelVmixInputNum != null)
-                PanelVmixInputNum.Visibility = (typeSelected == ScoreboardOutputType.VmixMySqlOrHttp || typeSelected == ScoreboardOutputType.VmixUdpApi) ? Visibility.Visible : Visibility.Collapsed;
+                PanelVmixInputNum.Visibility = (typeSelected == ScoreboardOutputType.VmixApi || typeSelected == ScoreboardOutputType.VmixApi2) ? Visibility.Visible : Visibility.Collapsed;
 
             if (PanelHttpOrCasparExtra != null)
-                PanelHttpOrCasparExtra.Visibility = (typeSelected == ScoreboardOutputType.CasparCgHttpTemplate || typeSelected == ScoreboardOutputType.CustomHttpOutput) ? Visibility.Visible : Visibility.Collapsed;
+                PanelHttpOrCasparExtra.Visibility = (typeSelected == ScoreboardOutputType.CasparCgApi || typeSelected == ScoreboardOutputType.HttpClient) ? Visibility.Visible : Visibility.Collapsed;
 
             // Autorellenar un nombre/path por defecto si se selecciona archivo y está vacío
             if (isFileBased && string.IsNullOrWhiteSpace(TxtOutputFilePath.Text))
@@ -424,7 +424,7 @@ namespace AlreDex.Desktop
 
             // In protocol mode the precedence is: the field's own name, then the global mapping,
             // then "Key.Text". Disabled fields still get a global entry but no row.
-            if (_protocolService.ActiveMode != ProtocolMode.VisionOcr)
+            if (_protocolService.ActiveMode != ScoreboardDataSourceMode.CameraOcr)
             {
                 foreach (var field in _protocolService.ActiveFields)
                 {

@@ -47,7 +47,6 @@ namespace AlreDex.Desktop
         private FieldDrawMode _activeDrawMode = FieldDrawMode.None;
         private bool _forceRedrawMode;
 
-        private enum BoxInteractionType { None, Move, Resize, DrawNew }
         private BoxInteractionType _boxInteraction = BoxInteractionType.None;
         private ResizeEdge _activeResizeEdge = ResizeEdge.None;
         private UIElement _capturedMonitorContainer;

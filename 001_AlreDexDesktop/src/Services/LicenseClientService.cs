@@ -241,7 +241,7 @@ public sealed class LicenseClientService
             var signature = await Task.Run(() => _device.Sign(bytes), ct);
 
             using var message = new HttpRequestMessage(HttpMethod.Post,
-                $"{_config.Endpoint}?action={action}&lang={I18n.I18nService.CurrentLanguage}")
+                $"{_config.Endpoint}?action={action}&lang={I18nService.CurrentLanguage}")
             {
                 Content = new ByteArrayContent(bytes)
             };

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using System.ComponentModel;
 
-using AlreDex.Desktop.Models;
 using AlreDex.Desktop.Services;
 
 
@@ -457,7 +456,7 @@ namespace AlreDex.Desktop.Services
                 string targetStr = OutputType switch
                 {
                     ScoreboardOutputType.VmixApi or ScoreboardOutputType.CasparCgApi => $"{TargetHostOrUrl} (Input: {VmixInputNumberOrName})",
-                    ScoreboardOutputType.OpenMediaTransporter or ScoreboardOutputType.JsonFile or ScoreboardOutputType.XmlFile or ScoreboardOutputType.AdxpFile => TargetFilePathOrFolder,
+                    ScoreboardOutputType.TxtFile or ScoreboardOutputType.MultipleTxtFiles or ScoreboardOutputType.XmlFile or ScoreboardOutputType.CsvFile => TargetFilePathOrFolder,
                     ScoreboardOutputType.FirebaseRealtimeDb => $"Path: /{FirebaseLiveService.NormalizePath(TargetHostOrUrl, null, true)}",
                     _ => TargetHostOrUrl
                 };

@@ -11,7 +11,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Windows;
-using AlreDex.Desktop.Models;
 using libomtnet;
 
 namespace AlreDex.Desktop.Services;
@@ -339,7 +338,7 @@ public partial class ScoreboardProtocolService : IDisposable
 
             case ScoreboardSportBranch.Handball:
             case ScoreboardSportBranch.WaterPolo:
-            case ScoreboardSportBranch.Hockey:
+            case ScoreboardSportBranch.IceHockey:
                 AddField("HomePenalty1", GetCustomFieldSpec("HomePenalty1", "Home Penalty Timer 1"), "01:42", "Penalties", prevMappings, prevValues);
                 AddField("HomePenalty2", GetCustomFieldSpec("HomePenalty2", "Home Penalty Timer 2"), "", "Penalties", prevMappings, prevValues);
                 AddField("AwayPenalty1", GetCustomFieldSpec("AwayPenalty1", "Guest Penalty Timer 1"), "00:55", "Penalties", prevMappings, prevValues);

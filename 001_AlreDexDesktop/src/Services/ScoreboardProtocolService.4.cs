@@ -8,7 +8,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using AlreDex.Desktop.Models;
 using OpenCvSharp;
 
 namespace AlreDex.Desktop.Services

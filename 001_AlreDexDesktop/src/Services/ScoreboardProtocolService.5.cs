@@ -9,7 +9,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using AlreDex.Desktop.Models;
 
 namespace AlreDex.Desktop.Services
 {

@@ -29,7 +29,8 @@ public enum CaptureInputType
     RtmpStream,
     SrtStream,
     DeckLinkOrAja,
-    OmtStream
+    OmtStream,
+    LocalSimulation
 }
 
 public enum CustomFieldExtractMode

@@ -1096,14 +1096,15 @@ public class DratebexVisionEngine
     }
 
     private static readonly System.Collections.Generic.Dictionary<string, CachedBadgeBitmap> _badgeCache = new();
-    private static readonly System.Windows.Media.Typeface _badgeTypeface =
-        new(new System.Windows.Media.FontFamily("Segoe UI"),
-            System.Windows.FontStyles.Normal,
-            System.Windows.FontWeights.SemiBold,
-            System.Windows.FontStretches.Normal);
 
     private sealed class CachedBadgeBitmap
     {
+        // Built only when a badge is first drawn, so the engine's other statics load where WPF is absent.
+        public static readonly System.Windows.Media.Typeface _badgeTypeface =
+            new(new System.Windows.Media.FontFamily("Segoe UI"),
+                System.Windows.FontStyles.Normal,
+                System.Windows.FontWeights.SemiBold,
+                System.Windows.FontStretches.Normal);
         public required byte[] BgraPixels;
         public int Width;
         public int Height;
@@ -1119,7 +1120,7 @@ public class DratebexVisionEngine
         if (!_badgeCache.TryGetValue(cacheKey, out var cached))
         {
             var ft = new System.Windows.Media.FormattedText(text,
-                System.Globalization.CultureInfo.CurrentUICulture, System.Windows.FlowDirection.LeftToRight, _badgeTypeface, 12,
+                System.Globalization.CultureInfo.CurrentUICulture, System.Windows.FlowDirection.LeftToRight, CachedBadgeBitmap._badgeTypeface, 12,
                 System.Windows.Media.Brushes.White, 1.0);
 
             bool showDot = readState != FieldReadState.Unknown;
@@ -1407,7 +1408,7 @@ public class DratebexVisionEngine
         using var collapsed = new Mat();
         // Column reduction sums over the width to one value per row; Row reduction sums over the
         // height to one value per column.
-        Cv2.Reduce(roi, collapsed, horizontal ? ReduceDimension.Column : ReduceDimension.Row, ReduceTypes.Sum, MatType.CV_32SC1);
+        Cv2.Reduce(roi, collapsed, horizontal ? ReduceDimension.Column : ReduceDimension.Row, ReduceTypes.Sum, (int)MatType.CV_32SC1);
         Cv2.MinMaxLoc(collapsed, out _, out double maxVal);
         int dim = horizontal ? r.Width : r.Height;
         return maxVal / 255.0 >= 0.6 * dim;
