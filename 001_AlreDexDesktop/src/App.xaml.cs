@@ -69,6 +69,9 @@ public partial class App
         // Built off the UI thread so the pre-flight window opens right away.
         Task<LicenseClientService> licenseTask = Task.Run(() => new LicenseClientService(DeviceIdentity.Load("AGBSP-K1", false), null, null));
         var launcher = new LicenseWindow(licenseTask, true);
+        // The gate is the only window while it runs: closing it must not end the program before
+        // the main window opens.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
         if (launcher.ShowDialog() != true || launcher.Allowed is not { } allowed)
         {
