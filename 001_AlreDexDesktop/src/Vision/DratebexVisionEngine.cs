@@ -360,6 +360,18 @@ public class DratebexVisionEngine
                 if (cfg.TryGetProperty("ErodeLevel", out var prop18)) Config.ErodeLevel = prop18.GetInt32();
                 if (cfg.TryGetProperty("DilateLevel", out var prop19)) Config.DilateLevel = prop19.GetInt32();
                 if (cfg.TryGetProperty("ItalicCorrection", out var prop20)) Config.ItalicCorrection = prop20.GetInt32();
+                if (cfg.TryGetProperty("NormDigitWidth", out var prop21)) Config.NormDigitWidth = prop21.GetInt32();
+                if (cfg.TryGetProperty("NormDigitHeight", out var prop22)) Config.NormDigitHeight = prop22.GetInt32();
+                if (cfg.TryGetProperty("BinaryThresholdFloor", out var prop23)) Config.BinaryThresholdFloor = prop23.GetInt32();
+                if (cfg.TryGetProperty("AutoThresholdStrength", out var prop24)) Config.AutoThresholdStrength = prop24.GetDouble();
+                if (cfg.TryGetProperty("AutoThresholdMinContrast", out var prop25)) Config.AutoThresholdMinContrast = prop25.GetInt32();
+                if (cfg.TryGetProperty("StabilizeOutput", out var prop26)) Config.StabilizeOutput = prop26.GetBoolean();
+                if (cfg.TryGetProperty("ClockStepHoldMs", out var prop27)) Config.ClockStepHoldMs = prop27.GetInt32();
+                if (cfg.TryGetProperty("ValueChangeHoldMs", out var prop28)) Config.ValueChangeHoldMs = prop28.GetInt32();
+                if (cfg.TryGetProperty("BlankHoldMs", out var prop29)) Config.BlankHoldMs = prop29.GetInt32();
+                if (cfg.TryGetProperty("ClockJumpHoldMs", out var prop30)) Config.ClockJumpHoldMs = prop30.GetInt32();
+                if (cfg.TryGetProperty("UnusualChangeHoldMs", out var prop31)) Config.UnusualChangeHoldMs = prop31.GetInt32();
+                if (cfg.TryGetProperty("UnsureDigitHoldMs", out var prop32)) Config.UnsureDigitHoldMs = prop32.GetInt32();
             }
 
             // Learned digit templates
