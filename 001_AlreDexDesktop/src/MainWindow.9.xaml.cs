@@ -1,6 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Input;
 
 namespace AlreDex.Desktop
 {
@@ -51,7 +53,7 @@ namespace AlreDex.Desktop
         internal RadioButton RbInputRtmp = new();
         internal RadioButton RbInputSrt = new();
         internal RadioButton RbInputDeckLink = new();
-        internal RadioButton RbInputSimulation = new();
+        internal RadioButton RbInputSimulation = new() { IsChecked = true };
         internal TextBlock LblDataProtocolsGroup = new();
         internal RadioButton RbInputProtoBinary40 = new();
         internal RadioButton RbInputProtoAscii26 = new();
@@ -79,7 +81,7 @@ namespace AlreDex.Desktop
         internal TextBlock TxtProtoSportNote = new();
         internal StackPanel PanelProtoSerial = new();
         internal TextBlock LblProtoComPort = new();
-        internal ComboBox CmbProtocolComPort = new();
+        internal ComboBox CmbProtocolComPort = new() { IsEditable = true };
         internal Button BtnRefreshComPorts = new();
         internal TextBlock LblProtoBaudRate = new();
         internal ComboBox CmbProtocolBaud = new();
@@ -101,7 +103,7 @@ namespace AlreDex.Desktop
         internal Button BtnProtoFindConsole = new();
         internal StackPanel PanelCaptureDeviceSelect = new();
         internal TextBlock LblCaptureDeviceOrNdi = new();
-        internal ComboBox CmbCaptureSourceList = new();
+        internal ComboBox CmbCaptureSourceList = new() { IsEditable = true };
         internal Button BtnScanCaptureSources = new();
         internal StackPanel PanelCaptureUrlOrFile = new();
         internal TextBlock LblCaptureUrlOrFile = new();
@@ -188,10 +190,10 @@ namespace AlreDex.Desktop
         internal CheckBox ChkFieldAutoInvert = new();
         internal TextBlock LblBlackLevel = new();
         internal TextBlock ValBlackLevel = new();
-        internal Slider SldBlackLevel = new();
+        internal Slider SldBlackLevel = new() { Maximum = 255 };
         internal TextBlock LblWhiteLevel = new();
         internal TextBlock ValWhiteLevel = new();
-        internal Slider SldWhiteLevel = new();
+        internal Slider SldWhiteLevel = new() { Maximum = 255 };
         internal TextBlock LblPixelConn = new();
         internal TextBlock ValPixelConn = new();
         internal Slider SldPixelConn = new();
@@ -203,7 +205,7 @@ namespace AlreDex.Desktop
         internal Slider SldDilate = new();
         internal TextBlock LblItalic = new();
         internal TextBlock ValItalic = new();
-        internal Slider SldItalic = new();
+        internal Slider SldItalic = new() { Minimum = -10, Maximum = 10 };
         internal Button BtnStepNextToTab3 = new();
         internal Border BannerDrawMode = new();
         internal TextBlock TxtDrawInstruction = new();
@@ -225,7 +227,7 @@ namespace AlreDex.Desktop
         internal DataGridTextColumn ColFieldBoxes = new();
         internal TextBlock LblSelectedFieldHeader = new();
         internal TextBlock LblVmixFieldInline = new();
-        internal ComboBox CmbFieldVmixNameInline = new();
+        internal ComboBox CmbFieldVmixNameInline = new() { IsEditable = true };
         internal TextBlock LblFormatInline = new();
         internal ComboBox CmbFieldFormatInline = new();
         internal CheckBox ChkFieldDelimiters = new();
@@ -317,7 +319,7 @@ namespace AlreDex.Desktop
         internal TextBox TxtFirebaseSubPath = new();
         internal StackPanel PanelVmixInputNum = new();
         internal TextBlock LblVmixInputNum = new();
-        internal ComboBox TxtOutputVmixInput = new();
+        internal ComboBox TxtOutputVmixInput = new() { IsEditable = true };
         internal Button BtnFetchVmixFields = new();
         internal StackPanel PanelHttpOrCasparExtra = new();
         internal TextBlock LblOutputMethodOrLayer = new();
@@ -391,9 +393,9 @@ namespace AlreDex.Desktop
         internal Grid FieldDialogOverlay = new();
         internal TextBlock LblFieldDialogTitle = new();
         internal TextBlock LblFieldDialogName = new();
-        internal ComboBox CmbDialogFieldName = new();
+        internal ComboBox CmbDialogFieldName = new() { IsEditable = true };
         internal TextBlock LblFieldDialogVmixName = new();
-        internal ComboBox CmbDialogVmixFieldName = new();
+        internal ComboBox CmbDialogVmixFieldName = new() { IsEditable = true };
         internal TextBlock LblFieldDialogFormat = new();
         internal StackPanel PanelFormatRadios = new();
         internal RadioButton RbFormatCustom = new();
@@ -430,18 +432,18 @@ namespace AlreDex.Desktop
 
         private void InitializeComponent()
         {
-            var btnOpenJsonEndpoint = new Button();
-            var btnOpenXmlEndpoint = new Button();
-            var btnHomeMinus1 = new Button();
-            var btnHomePlus1 = new Button();
-            var btnHomePlus2 = new Button();
-            var btnHomePlus3 = new Button();
-            var btnAwayMinus1 = new Button();
-            var btnAwayPlus1 = new Button();
-            var btnAwayPlus2 = new Button();
-            var btnAwayPlus3 = new Button();
-            var btnCloseFieldDialogHeader = new Button();
-            var btnCloseExitModalHeader = new Button();
+            var btnOpenJsonEndpoint = new Button { Content = "JSON" };
+            var btnOpenXmlEndpoint = new Button { Content = "XML" };
+            var btnHomeMinus1 = new Button { Content = "-1" };
+            var btnHomePlus1 = new Button { Content = "+1" };
+            var btnHomePlus2 = new Button { Content = "+2" };
+            var btnHomePlus3 = new Button { Content = "+3" };
+            var btnAwayMinus1 = new Button { Content = "-1" };
+            var btnAwayPlus1 = new Button { Content = "+1" };
+            var btnAwayPlus2 = new Button { Content = "+2" };
+            var btnAwayPlus3 = new Button { Content = "+3" };
+            var btnCloseFieldDialogHeader = new Button { Content = "✕" };
+            var btnCloseExitModalHeader = new Button { Content = "✕" };
 
             // ── event wiring ──
             KeyDown += Window_KeyDown;
@@ -610,7 +612,11 @@ namespace AlreDex.Desktop
             // ── combo items & grid columns ──
             AddItems(CmbProtocolSportBranch, CbiSportBasketball, CbiSportVolleyball, CbiSportHandball, CbiSportFootball, CbiSportIceHockey, CbiSportWaterPolo, CbiSportTennis);
             AddItems(CmbProtocolLinkMode, CbiProtoLinkSerial, CbiProtoLinkNetwork);
+            foreach (var lang in Services.I18nService.SupportedLanguages) CmbLanguage.Items.Add(new ComboBoxItem { Content = lang.ToUpperInvariant(), Tag = lang });
             AddItems(CmbProtocolBaud, CbiBaudAuto);
+            foreach (var baud in new[] { 9600, 19200, 38400, 57600, 115200 }) CmbProtocolBaud.Items.Add(new ComboBoxItem { Content = baud.ToString() });
+            AddItems(CmbRtspProtocol, "UDP", "TCP");
+            foreach (var method in new[] { "POST JSON", "PUT JSON", "POST URLENC", "PUT URLENC" }) CmbOutputHttpMethod.Items.Add(new ComboBoxItem { Content = method });
             AddItems(CmbProtocolTransport, CbiProtoTransTcpServer, CbiProtoTransTcpClient, CbiProtoTransUdp);
             AddItems(CmbCustomRuleMode, CbiCustomModeAscii, CbiCustomModeBinary, CbiCustomModeBcd, CbiCustomModeDelim);
             AddItems(CmbOutputType, CbiOutVmix, CbiOutVmix2, CbiOutTxt, CbiOutMultiTxt, CbiOutXml, CbiOutCsv, CbiOutHttpSvc, CbiOutHttpClient,
@@ -620,6 +626,55 @@ namespace AlreDex.Desktop
             AddColumns(GridProtocolFieldsPreviewTab1, ColTab1ProtoName, ColTab1ProtoSource, ColTab1ProtoVal, ColTab1ProtoVmix);
             AddColumns(GridOcrFields, ColFieldName, ColFieldVmixName, ColFieldValue, ColFieldState, ColFieldBoxes);
             AddColumns(GridProtocolFields, ColProtoEnabled, ColProtoDisplayName, ColProtoSourceSpec, ColProtoCurrentVal, ColProtoVmixTarget);
+            foreach (var (column, path) in new[]
+            {
+                (ColTab1ProtoName, "DisplayName"), (ColTab1ProtoSource, "SourceSpec"), (ColTab1ProtoVal, "CurrentValue"),
+                (ColProtoDisplayName, "DisplayName"), (ColProtoSourceSpec, "SourceSpec"), (ColProtoCurrentVal, "CurrentValue"),
+                (ColFieldName, "DisplayName"), (ColFieldVmixName, "VmixFieldName"), (ColFieldValue, "LastValidValue"), (ColFieldBoxes, "BoxSummary")
+            })
+            {
+                column.Binding = new Binding(path) { Mode = BindingMode.OneWay };
+                column.IsReadOnly = true;
+            }
+            // The vMix name is edited in both protocol grids; every edit goes through ProtocolFieldMapping_Changed.
+            var vmixNameBinding = new Binding("VmixFieldName") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged };
+            ColTab1ProtoVmix.Binding = vmixNameBinding;
+            ColTab1ProtoVmix.EditingElementStyle = new Style(typeof(TextBox));
+            ColTab1ProtoVmix.EditingElementStyle.Setters.Add(new EventSetter(LostFocusEvent, new RoutedEventHandler(ProtocolFieldMapping_Changed)));
+            ColTab1ProtoVmix.EditingElementStyle.Setters.Add(new EventSetter(KeyUpEvent, new KeyEventHandler(ProtocolFieldMapping_KeyUp)));
+            var vmixNameBox = new FrameworkElementFactory(typeof(TextBox));
+            vmixNameBox.SetBinding(TextBox.TextProperty, vmixNameBinding);
+            vmixNameBox.AddHandler(LostFocusEvent, new RoutedEventHandler(ProtocolFieldMapping_Changed));
+            vmixNameBox.AddHandler(KeyUpEvent, new KeyEventHandler(ProtocolFieldMapping_KeyUp));
+            ColProtoVmixTarget.CellTemplate = new DataTemplate { VisualTree = vmixNameBox };
+            var enabledBox = new FrameworkElementFactory(typeof(CheckBox));
+            enabledBox.SetBinding(ToggleButton.IsCheckedProperty, new Binding("Enabled") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+            ColProtoEnabled.CellTemplate = new DataTemplate { VisualTree = enabledBox };
+            var stateBadge = new FrameworkElementFactory(typeof(Border));
+            stateBadge.SetBinding(Border.BackgroundProperty, new Binding("ReadStateBrush"));
+            stateBadge.SetBinding(Border.BorderBrushProperty, new Binding("ReadStateBorderBrush"));
+            stateBadge.SetValue(Border.BorderThicknessProperty, new Thickness(1));
+            var stateLabel = new FrameworkElementFactory(typeof(TextBlock));
+            stateLabel.SetBinding(TextBlock.TextProperty, new Binding("ReadStateLabel"));
+            stateBadge.AppendChild(stateLabel);
+            ColFieldState.CellTemplate = new DataTemplate { VisualTree = stateBadge };
+
+            // One mapping row: the source name and an editable box of vMix names, tagged with the source key.
+            var mappingRow = new FrameworkElementFactory(typeof(StackPanel));
+            mappingRow.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+            var mappingSource = new FrameworkElementFactory(typeof(TextBlock));
+            mappingSource.SetBinding(TextBlock.TextProperty, new Binding("SourceDisplay"));
+            var mappingTarget = new FrameworkElementFactory(typeof(ComboBox));
+            mappingTarget.SetValue(ComboBox.IsEditableProperty, true);
+            mappingTarget.SetValue(ItemsControl.ItemsSourceProperty, DiscoveredVmixFieldNames);
+            mappingTarget.SetBinding(TagProperty, new Binding("SourceKey"));
+            mappingTarget.SetBinding(ComboBox.TextProperty, new Binding("TargetFieldName") { Mode = BindingMode.OneWay });
+            mappingTarget.AddHandler(LostFocusEvent, new RoutedEventHandler(VmixMappingBox_LostFocus));
+            mappingTarget.AddHandler(Selector.SelectionChangedEvent, new SelectionChangedEventHandler(VmixMappingBox_SelectionChanged));
+            mappingTarget.AddHandler(KeyUpEvent, new KeyEventHandler(VmixMappingBox_KeyUp));
+            mappingRow.AppendChild(mappingSource);
+            mappingRow.AppendChild(mappingTarget);
+            ListVmixFieldMappings.ItemTemplate = new DataTemplate { VisualTree = mappingRow };
 
             // ── tab 1 layout ──
             Fill(PanelProtoSerial, LblProtoComPort, CmbProtocolComPort, BtnRefreshComPorts, LblProtoBaudRate, CmbProtocolBaud, ChkProtocolRts);
