@@ -426,6 +426,7 @@ namespace AlreDex.Desktop
             if (sel.Source == WizardSourceKind.Camera)
             {
                 _ocrPipeline.AddSportFields(sel.Sport);
+                GridOcrFields.Items.Refresh();
 
                 RadioButton inputRb = sel.CameraInput switch
                 {
@@ -437,11 +438,12 @@ namespace AlreDex.Desktop
                     WizardCameraInput.VideoFile => RbInputSimulation,
                     _ => RbInputLocalDevice
                 };
-                inputRb.IsChecked = true;
+                CheckInputRadio(inputRb);
 
-                // Stream inputs take a URL. Device inputs pick a matching list item, or fall back
-                // to typing the name when the device is not listed now.
-                if (sel.CameraInput is WizardCameraInput.Rtsp or WizardCameraInput.SrtOrRtmp or WizardCameraInput.Omt)
+                // Stream inputs and a video file take the URL/path box. Device inputs (and NDI/OMT
+                // sources) pick a matching list item, or fall back to typing the name when it is
+                // not listed now.
+                if (sel.CameraInput is WizardCameraInput.Rtsp or WizardCameraInput.SrtOrRtmp or WizardCameraInput.VideoFile)
                 {
                     TxtCaptureStreamUrl.Text = sel.CameraSource;
                 }
@@ -472,7 +474,7 @@ namespace AlreDex.Desktop
                     ScoreboardDataSourceMode.SwissTimingProtocol => RbInputProtoSwissTiming,
                     _ => RbInputProtoCustomAuto
                 };
-                protoRb.IsChecked = true;
+                CheckInputRadio(protoRb);
 
                 bool isNetwork = sel.Source == WizardSourceKind.NetworkCable;
                 CmbProtocolLinkMode.SelectedIndex = isNetwork ? 1 : 0; // 0 = COM/USB/Serial, 1 = TCP/UDP
@@ -500,6 +502,16 @@ namespace AlreDex.Desktop
             StartSelectedSource(false);
             RebuildVmixFieldMappingRows();
             SaveLastSessionSilently();
+        }
+
+        /// <summary>
+        /// Checking a radio that is already checked raises no Checked, so the layout is refreshed
+        /// here the way CaptureInputType_Changed would.
+        /// </summary>
+        private void CheckInputRadio(RadioButton radio)
+        {
+            if (radio.IsChecked == true) CaptureInputType_Changed(radio, new RoutedEventArgs());
+            else radio.IsChecked = true;
         }
 
         /// <summary>Renders each studio tab into DRATEBEX_SNAPSHOT_DIR (a side channel for verifying /

@@ -618,10 +618,15 @@ namespace AlreDex.Desktop
             OpenFileDialog dlg = new OpenFileDialog { InitialDirectory = videoDir, Filter = "Video & Image Files|*.mp4;*.avi;*.mkv;*.mov;*.jpg;*.jpeg;*.png|All Files|*.*" };
             if (dlg.ShowDialog() == true)
             {
+                // The radio and the path box describe the file, so a restart or the saved session
+                // opens it again.
+                CheckInputRadio(RbInputSimulation);
+                TxtCaptureStreamUrl.Text = dlg.FileName;
                 _captureManager.StartFileOrSampleCapture(dlg.FileName);
                 TxtActiveCaptureSummary.Text = _captureManager.ActiveSourceSummary;
                 // A new file forces a rebuild of the warp map for its frame size.
                 _warpNeedsPrepare = true;
+                SaveLastSessionSilently();
             }
         }
 

@@ -550,6 +550,8 @@ public partial class MainWindow
                 else if (_activeDrawMode == FieldDrawMode.Symbol)
                 {
                     SelectedField.IsSymbol = true;
+                    // The profile restores IsSymbol from this format.
+                    SelectedField.TimeFormat = "Symbols";
                     SelectedField.Regions.Clear();
                     SelectedField.ManualDigits.Clear();
                     SelectedField.ManualDigits.Add(r);

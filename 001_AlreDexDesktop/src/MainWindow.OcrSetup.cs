@@ -134,7 +134,9 @@ public partial class MainWindow
         }
 
         // Setting the controls below fires their change handlers. The flag makes those handlers
-        // return early, so loading a field never writes back into it or saves the session.
+        // return early, so loading a field never writes back into it or saves the session. The
+        // flag is put back as found, because this also runs inside the constructor's session load.
+        bool wasInitializing = _isInitializing;
         _isInitializing = true;
         LblSelectedFieldHeader.Text = I18nService.T("ocr.selected_field") + " " + field.DisplayName;
 
@@ -158,7 +160,7 @@ public partial class MainWindow
         ChkFieldDelimiters.IsChecked = field.RecognizeDelimiters;
         ChkFieldIgnoreEmpty.IsChecked = field.IgnoreEmptyValues;
 
-        _isInitializing = false;
+        _isInitializing = wasInitializing;
     }
 
     private void CmbFieldFormatInline_SelectionChanged(object sender, SelectionChangedEventArgs e)
