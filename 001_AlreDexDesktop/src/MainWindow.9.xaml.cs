@@ -639,7 +639,7 @@ namespace AlreDex.Desktop
             // The vMix name is edited in both protocol grids; every edit goes through ProtocolFieldMapping_Changed.
             var vmixNameBinding = new Binding("VmixFieldName") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged };
             ColTab1ProtoVmix.Binding = vmixNameBinding;
-            ColTab1ProtoVmix.EditingElementStyle = new Style(typeof(TextBox));
+            ColTab1ProtoVmix.EditingElementStyle = new Style(typeof(TextBox), DataGridTextColumn.DefaultEditingElementStyle);
             ColTab1ProtoVmix.EditingElementStyle.Setters.Add(new EventSetter(LostFocusEvent, new RoutedEventHandler(ProtocolFieldMapping_Changed)));
             ColTab1ProtoVmix.EditingElementStyle.Setters.Add(new EventSetter(KeyUpEvent, new KeyEventHandler(ProtocolFieldMapping_KeyUp)));
             var vmixNameBox = new FrameworkElementFactory(typeof(TextBox));
@@ -856,6 +856,10 @@ namespace AlreDex.Desktop
         private static void AddColumns(DataGrid grid, params DataGridColumn[] columns)
         {
             grid.AutoGenerateColumns = false;
+            // Fields are added and removed through the window's buttons only; a blank new-item
+            // row or the Delete key would change the engine's and the protocol's field lists.
+            grid.CanUserAddRows = false;
+            grid.CanUserDeleteRows = false;
             foreach (var column in columns) grid.Columns.Add(column);
         }
     }
