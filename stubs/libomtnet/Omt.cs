@@ -7,13 +7,9 @@ using System.Runtime.InteropServices;
 
 namespace libomtnet;
 
-[Flags]
 public enum OMTFrameType
 {
-    None = 0,
-    Metadata = 1,
-    Video = 2,
-    Audio = 4
+    Video = 2
 }
 
 public enum OMTCodec
@@ -30,7 +26,6 @@ public struct OMTMediaFrame
     public int Height;
     /// <summary>Bytes from one row to the next; can exceed Width times the pixel size.</summary>
     public int Stride;
-    public long Timestamp;
     public IntPtr Data;
     public int DataLength;
 }
@@ -127,7 +122,7 @@ public sealed class OMTReceive : IDisposable
     /// </summary>
     public bool Receive(OMTFrameType frameTypes, int millisecondsTimeout, ref OMTMediaFrame frame)
     {
-        if ((frameTypes & _frameTypes & OMTFrameType.Video) == 0) return false;
+        if (frameTypes != OMTFrameType.Video || _frameTypes != OMTFrameType.Video) return false;
         var deadline = Environment.TickCount64 + millisecondsTimeout;
         while (true)
         {

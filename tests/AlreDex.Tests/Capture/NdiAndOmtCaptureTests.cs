@@ -77,10 +77,18 @@ public class NdiAndOmtCaptureTests : IDisposable
 
             using (var frame = WaitForFrame(_manager, n => n != null)) AssertSamePicture(first, frame!);
             long firstNumber = _manager.LastFrameNumber!.Value;
+            using (var repeated = _manager.ReadFrame()) Assert.Equal(firstNumber, _manager.LastFrameNumber);
 
             using var second = Pattern(2);
             ndistub_send_video(sender, 960, 540, Bytes(second));
             using (var frame = WaitForFrame(_manager, n => n > firstNumber)) AssertSamePicture(second, frame!);
+
+            // The sender goes quiet: after about two seconds the source has no signal and no frame.
+            var quiet = System.Diagnostics.Stopwatch.StartNew();
+            while (_manager.HasSignal && quiet.ElapsedMilliseconds < 4000) Thread.Sleep(20);
+            Assert.InRange(quiet.ElapsedMilliseconds, 1500, 3000);
+            Assert.Null(_manager.ReadFrame());
+            Assert.Null(_manager.LastFrameNumber);
         }
         finally
         {
