@@ -393,7 +393,7 @@ namespace AlreDex.Desktop.Services
                     }
 
                     // Drop the oldest bytes, keeping only the tail.
-                    if (_binaryBuffer.Count > DaktronicsTableSize)
+                    if (_binaryBuffer.Count > 2048)
                     {
                         // This keeps the last 80 bytes, which is two frame lengths, so a frame
                         // split across reads can still be completed.
@@ -826,7 +826,7 @@ namespace AlreDex.Desktop.Services
             {
                 string json = presetNumber == 2
                     ? BuildSampleFibaJsonPacket(8400, 4200, 4, 89, 87, 5, 4, 1, 0, 2, "DRATEBEX SPOR", "ANADOLU SK")
-                    : BuildSampleFibaJsonPacket(516000, 18000, 2, StramatelFrameLength, 48, 3, 2, 2, 1, 1, "DRATEBEX SPOR", "ANADOLU SK");
+                    : BuildSampleFibaJsonPacket(516000, 18000, 2, 54, 48, 3, 2, 2, 1, 1, "DRATEBEX SPOR", "ANADOLU SK");
                 ParseFibaJsonPacket(json);
                 return;
             }
