@@ -23,13 +23,11 @@ public partial class ScoreboardProtocolService : IDisposable
         for (int i = 0; i + 40 <= frame.Length; i++)
         {
             if (!IsPlausibleBinary40Frame(frame, i)) continue;
-            DetectedSubProtocolName = GetProtocolDisplayName(ScoreboardDataSourceMode.Binary40Basketball);
             return ParseBinary40BasketballFrame(frame.Skip(i).Take(40).ToArray());
         }
         for (int i = 0; i + StramatelFrameLength <= frame.Length; i++)
         {
             if (frame[i] != 248 || frame[i + StramatelFrameLength - 1] != 13) continue;
-            DetectedSubProtocolName = GetProtocolDisplayName(ScoreboardDataSourceMode.StramatelProtocol);
             return ParseStramatel54Frame(frame.Skip(i).Take(StramatelFrameLength).ToArray());
         }
         return ApplyCustomRulesToFrame(frame);
