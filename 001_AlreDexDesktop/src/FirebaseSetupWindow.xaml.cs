@@ -221,10 +221,16 @@ namespace AlreDex.Desktop
                 result = await _service.ConnectWithJsonAsync(
                     _pendingJson,
                     AlreDex.Desktop.Services.ScoreboardSettings.HistoryUploadEnabled,
-                    timeout.Token);
+                    timeout.Token,
+                    PanelManualUrl.Visibility == Visibility.Visible ? TxtManualUrl.Text : null);
             }
             catch (Exception ex) when (ex is OperationCanceledException or HttpRequestException or FirebaseSetupException)
             {
+                // No computed address answered: the database's own address can be typed in.
+                if (ex is FirebaseSetupException { Code: "database_not_found" })
+                {
+                    PanelManualUrl.Visibility = Visibility.Visible;
+                }
                 // The user sees only the generic text, never the exception message.
                 result = FirebaseSetupResult.Failed(I18nService.T("firebase.error_connect"));
             }
@@ -345,6 +351,8 @@ namespace AlreDex.Desktop
             // Renewal has a 15-second limit, shorter than the 20 seconds used for connecting.
             using var timeout = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(15));
             await _service.RenewConnectionCodeAsync(timeout.Token);
+            // The output channel follows the new path, or closing this window would move it back.
+            _onPathSaved?.Invoke(_service.TargetPath);
             Refresh();
         }
 

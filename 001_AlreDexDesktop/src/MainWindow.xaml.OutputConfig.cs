@@ -304,6 +304,9 @@ namespace AlreDex.Desktop
             }
             TxtOutputFilePath.Text = ch.TargetFilePathOrFolder;
             TxtOutputVmixInput.Text = ch.VmixInputNumberOrName;
+            // The method combo shows the channel's own format, so saving keeps it.
+            CmbOutputHttpMethod.SelectedItem = CmbOutputHttpMethod.Items.OfType<ComboBoxItem>()
+                .FirstOrDefault(item => item.Content?.ToString() == ch.HttpMethodFormat);
             CmbOutputPadding.SelectedIndex = (int)ch.Padding;
             ChkOutputOncePerSec.IsChecked = ch.SendOncePerSecond;
             ChkOutputEnabled.IsChecked = ch.Enabled;

@@ -4,7 +4,22 @@ using System.Text.Json;
 
 namespace AlreDex.Desktop.Services;
 
-public sealed record FirebaseSetupResult(string DatabaseUrl, FirebaseRulesOutcome Rules, string CurrentRules);
+public sealed record FirebaseSetupResult(string DatabaseUrl, FirebaseRulesOutcome Rules, string CurrentRules)
+{
+    /// <summary>The line the setup window shows under its buttons.</summary>
+    public string Message { get; init; } = "";
+    public bool Success { get; init; } = true;
+
+    public static FirebaseSetupResult Failed(string message) =>
+        new("", FirebaseRulesOutcome.NeedsManualStep, "") { Message = message, Success = false };
+}
+
+/// <summary>Settings read at Firebase setup time.</summary>
+public static class ScoreboardSettings
+{
+    /// <summary>This build uploads no match history.</summary>
+    public static bool HistoryUploadEnabled => false;
+}
 
 public sealed class FirebaseSetupException : Exception
 {

@@ -681,7 +681,7 @@ namespace AlreDex.Desktop.Services
             else if (outType == ScoreboardOutputType.NewTekTriCaster)
             {
                 string host = ch.TargetHostOrUrl.Trim();
-                if (!host.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
+                if (!host.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !host.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                     host = "http://" + host;
                 host = host.TrimEnd('/');
 
