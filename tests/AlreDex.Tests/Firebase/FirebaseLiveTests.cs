@@ -1,0 +1,165 @@
+using System.Security.Cryptography;
+using System.Text.Json.Nodes;
+using AlreDex.Desktop.Services;
+using FirebaseStandIn;
+
+namespace AlreDex.Tests.Firebase;
+
+/// <summary>The live feed against the loopback stand-in for the token endpoint and the database.</summary>
+public sealed class FirebaseLiveTests : IDisposable
+{
+    private const string Path0 = "rink/scoreboard";
+    private readonly FirebaseStandInServer _server = new();
+    private readonly RSA _key = RSA.Create(2048);
+    private readonly string _dir = Directory.CreateTempSubdirectory("firebase-live-").FullName;
+    private readonly FirebaseLiveService _live;
+    private readonly CancellationTokenSource _cts = new(TimeSpan.FromSeconds(30));
+
+    public FirebaseLiveTests()
+    {
+        _server.AddServiceAccount("writer@demo.test", _key);
+        _live = new FirebaseLiveService(Path.Combine(_dir, "firebase_live.dat"));
+        // As the main window does: an enabled output channel names the path before setup.
+        _live.SetOutputChannelState(true, Path0);
+    }
+
+    public void Dispose()
+    {
+        _live.Dispose();
+        _server.Dispose();
+        _key.Dispose();
+        _cts.Dispose();
+        Directory.Delete(_dir, true);
+    }
+
+    private string ServiceAccountJson() => new JsonObject
+    {
+        ["type"] = "service_account",
+        ["project_id"] = "demo-rink",
+        ["client_email"] = "writer@demo.test",
+        ["private_key"] = _key.ExportPkcs8PrivateKeyPem(),
+        ["token_uri"] = _server.TokenUri
+    }.ToJsonString();
+
+    private static async Task WaitFor(Func<bool> condition, int seconds = 5)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < until, "condition not reached in time");
+            await Task.Delay(20);
+        }
+    }
+
+    private void ObserveScore(string home, string time = "08:30", bool running = false) =>
+        _live.Observe(new Dictionary<string, string>
+        {
+            ["Time"] = time,
+            ["ShotClock"] = "24",
+            ["HomeScore"] = home,
+            ["AwayScore"] = "9",
+            ["Period"] = "2"
+        }, running, 1, "Basketball");
+
+    private async Task ConnectAndWriteAsync()
+    {
+        var result = await _live.ConnectAsync(ServiceAccountJson(), _server.Url, true, _cts.Token);
+        Assert.Equal(_server.Url, result.DatabaseUrl);
+        ObserveScore("12");
+        await WaitFor(() => (string?)_server.Read(Path0 + "/HomeScore") == "12");
+    }
+
+    [Fact]
+    public async Task ConnectSettlesRulesAndTheFeedWritesObservedClockAndScores()
+    {
+        var result = await _live.ConnectAsync(ServiceAccountJson(), _server.Url, true, _cts.Token);
+
+        Assert.Equal(FirebaseRulesOutcome.Installed, result.Rules);
+        var rules = JsonNode.Parse(_server.Rules)!["rules"]!;
+        Assert.True((bool)rules["rink"]!["scoreboard"]![".read"]!);
+        Assert.False((bool)rules[".write"]!);
+
+        ObserveScore("12");
+        await WaitFor(() => (string?)_server.Read(Path0 + "/HomeScore") == "12");
+        var node = _server.Read(Path0)!;
+        Assert.Equal("9", (string?)node["AwayScore"]);
+        Assert.Equal("2", (string?)node["Period"]);
+        Assert.Equal("08:30", (string?)node["clock"]!["text"]);
+        Assert.Equal("stopped", (string?)node["clock"]!["state"]);
+        Assert.Equal("24", (string?)node["shotClock"]!["text"]);
+        Assert.False(string.IsNullOrEmpty((string?)node["meta"]!["writerId"]));
+        // The server's timestamp replaced the placeholder.
+        Assert.True((long)node["updatedAt"]! > 0);
+        Assert.Equal(FirebaseLiveStatus.Live, _live.Status);
+        Assert.True(_live.WriteCount >= 1);
+
+        // The settings are kept on disk for the next start.
+        using var again = new FirebaseLiveService(Path.Combine(_dir, "firebase_live.dat"));
+        Assert.Equal(_live.ConnectionCode, again.ConnectionCode);
+    }
+
+    [Fact]
+    public async Task RetryWithoutANewFileConnectsWithTheStoredKey()
+    {
+        await ConnectAndWriteAsync();
+        Assert.True(_live.HasSetupJson);
+
+        var result = await _live.ConnectWithJsonAsync("", false, _cts.Token, _server.Url);
+
+        Assert.True(result.Success);
+        Assert.Equal(FirebaseRulesOutcome.AlreadyInstalled, result.Rules);
+        Assert.Equal("firebase.rules_already_installed", result.Message);
+        // The feed runs again after the new setup.
+        ObserveScore("14");
+        await WaitFor(() => (string?)_server.Read(Path0 + "/HomeScore") == "14");
+    }
+
+    [Fact]
+    public async Task OnlyChangedScoresAreSentAgain()
+    {
+        await ConnectAndWriteAsync();
+        // Someone clears a value the feed already sent: an unchanged score is not written back.
+        _server.Write(Path0 + "/AwayScore", null);
+
+        ObserveScore("13");
+
+        await WaitFor(() => (string?)_server.Read(Path0 + "/HomeScore") == "13");
+        Assert.Null(_server.Read(Path0 + "/AwayScore"));
+    }
+
+    [Fact]
+    public async Task RenewedCodeMovesTheWritesAndEmptiesTheOldNode()
+    {
+        await ConnectAndWriteAsync();
+
+        await _live.RenewConnectionCodeAsync(_cts.Token);
+
+        Assert.StartsWith("live_", _live.TargetPath);
+        // Everything is written again under the new path, and the old node is gone.
+        await WaitFor(() => (string?)_server.Read(_live.TargetPath + "/HomeScore") == "12");
+        Assert.Null(_server.Read(Path0));
+    }
+
+    [Fact]
+    public async Task RefusedTokenGivesAccessDenied()
+    {
+        await ConnectAndWriteAsync();
+
+        _server.RevokeAll();
+        ObserveScore("15");
+
+        await WaitFor(() => _live.Status == FirebaseLiveStatus.AccessDenied);
+    }
+
+    [Fact]
+    public async Task ClockWithoutReadingsIsWrittenAsLost()
+    {
+        await ConnectAndWriteAsync();
+
+        ObserveScore("12", "08:29", running: true);
+        await WaitFor(() => (string?)_server.Read(Path0 + "/clock/state") == "running");
+
+        // No further reading: the writer's own ticks find the source lost (after 3 s) and write it.
+        await WaitFor(() => (string?)_server.Read(Path0 + "/clock/state") == "lost", 8);
+    }
+}
