@@ -108,10 +108,27 @@ public sealed class FirebaseLiveTests : IDisposable
 
         Assert.True(result.Success);
         Assert.Equal(FirebaseRulesOutcome.AlreadyInstalled, result.Rules);
-        Assert.Equal("firebase.rules_already_installed", result.Message);
+        Assert.Equal(I18nService.T("firebase.rules_already_installed"), result.Message);
         // The feed runs again after the new setup.
         ObserveScore("14");
         await WaitFor(() => (string?)_server.Read(Path0 + "/HomeScore") == "14");
+    }
+
+    [Theory]
+    [InlineData(false, "key_rejected")]
+    [InlineData(true, "database_not_found")]
+    public async Task FailedSetupNamesItsCauseAndSavesNothing(bool keyKnown, string code)
+    {
+        if (!keyKnown)
+            _server.RevokeAll();
+        // A loopback port nobody answers on stands for a database address that does not answer.
+        string url = keyKnown ? $"http://127.0.0.1:{Outputs.Loopback.FreeTcpPort()}" : _server.Url;
+
+        var ex = await Assert.ThrowsAsync<FirebaseSetupException>(() =>
+            _live.ConnectWithJsonAsync(ServiceAccountJson(), false, _cts.Token, url));
+
+        Assert.Equal(code, ex.Code);
+        Assert.False(_live.IsConfigured);
     }
 
     [Fact]
