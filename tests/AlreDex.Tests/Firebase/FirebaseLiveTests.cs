@@ -90,7 +90,8 @@ public sealed class FirebaseLiveTests : IDisposable
         Assert.False(string.IsNullOrEmpty((string?)node["meta"]!["writerId"]));
         // The server's timestamp replaced the placeholder.
         Assert.True((long)node["updatedAt"]! > 0);
-        Assert.Equal(FirebaseLiveStatus.Live, _live.Status);
+        // The status follows the server's answer, which may still be on its way.
+        await WaitFor(() => _live.Status == FirebaseLiveStatus.Live);
         Assert.True(_live.WriteCount >= 1);
 
         // The settings are kept on disk for the next start.
