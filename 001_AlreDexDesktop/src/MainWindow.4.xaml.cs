@@ -214,10 +214,10 @@ namespace AlreDex.Desktop
 
                 if (CmbProtocolLinkMode != null)
                 {
-                    // The link mode shows as hardware for listener, serial or FIBA JSON sources
-                    // and as simulation otherwise.
-                    CmbProtocolLinkMode.SelectedIndex = _protocolService.TransportType is ProtocolTransportType.TcpServer or ProtocolTransportType.UdpListener or ProtocolTransportType.SerialPort ||
-                                                    _protocolService.ActiveMode == ScoreboardDataSourceMode.FibaJsonProtocol
+                    // The link mode shows as network (1) for TCP server, TCP client and UDP sources,
+                    // and for FIBA JSON unless it runs over the serial port; as serial (0) otherwise.
+                    CmbProtocolLinkMode.SelectedIndex = _protocolService.TransportType is ProtocolTransportType.TcpServer or ProtocolTransportType.TcpClient or ProtocolTransportType.UdpListener ||
+                                                    (_protocolService.ActiveMode == ScoreboardDataSourceMode.FibaJsonProtocol && _protocolService.TransportType != ProtocolTransportType.SerialPort)
                         ? 1
                         : 0;
                 }

@@ -222,17 +222,19 @@ public partial class ScoreboardProtocolService : IDisposable
         var messages = new List<string>();
         if (sport is ScoreboardSportBranch.Handball or ScoreboardSportBranch.Football)
         {
-            // Character 0x80 fills the status byte and sets none of the stopped or horn bits the
-            // parser checks. Latin1 then encodes it as a single 0x80 byte.
-            messages.Add($"01{(char)0x80}4{time}{homeTo}{awayTo}{period}");
-            messages.Add($"024{home}{away}");
+            // Character 0x84 fills the status byte: the stopped bit is clear, and bit 0x04, which
+            // the "01" and "11" messages read as horn off, is set. Latin1 then encodes it as a
+            // single 0x84 byte. The "02" score message carries the same status character.
+            messages.Add($"01{(char)0x84}4{time}{homeTo}{awayTo}{period}");
+            messages.Add($"02{(char)0x84}4{home}{away}");
         }
         else if (sport == ScoreboardSportBranch.IceHockey)
         {
-            messages.Add($"11{(char)0x80}7{time}{home}{away}{period}");
+            messages.Add($"11{(char)0x84}7{time}{home}{away}{period}");
         }
         else
         {
+            // "18" reads bit 0x04 set as horn on, so its status character 0x80 leaves it clear.
             messages.Add($"18{(char)0x80}5{time}{homeTo}{awayTo}  {period} ");
             messages.Add($"305{home}{away}");
             messages.Add($"315{homeFouls,2}{awayFouls,2}   ");

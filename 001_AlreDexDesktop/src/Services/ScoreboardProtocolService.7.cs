@@ -239,9 +239,10 @@ public partial class ScoreboardProtocolService : IDisposable
     // PROTOCOL: FIBA JSON
     // ==========================================
 
-    // Match id and session tokens are replaced in LastRawPacket; the raw bytes keep them.
+    // Match id and token/session keys are replaced in LastRawPacket (not "possession_arrow",
+    // which only contains the letters); the raw bytes keep them.
     private static readonly Regex FibaSecretPattern = new(
-        "\"(match_?id|[A-Za-z_]*(?:token|session)[A-Za-z_]*)\"\\s*:\\s*(\"(?:[^\"\\\\]|\\\\.)*\"|-?[0-9.]+)",
+        "\"(match_?id|[A-Za-z_]*(?:token|(?<!pos)session)[A-Za-z_]*)\"\\s*:\\s*(\"(?:[^\"\\\\]|\\\\.)*\"|-?[0-9.]+)",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     public bool ParseFibaJsonPacket(string json)

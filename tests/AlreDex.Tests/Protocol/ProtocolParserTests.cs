@@ -127,6 +127,9 @@ public class ProtocolParserTests
         Assert.StartsWith("{", s.LastRawPacket);
         Assert.DoesNotContain("sample-match", s.LastRawPacket);
         Assert.DoesNotContain("sample-session", s.LastRawPacket);
+        // The masked raw text is parsed again when a tab-2 option changes: the possession arrow stays.
+        Assert.True(s.ParseFibaJsonPacket(s.LastRawPacket));
+        AssertFields(s, ("Possession", "2"));
 
         var fields = s.GetActiveFieldsDictionary();
         var again = Service(ScoreboardDataSourceMode.FibaJsonProtocol);
@@ -153,16 +156,28 @@ public class ProtocolParserTests
     }
 
     [Theory]
-    [InlineData(ScoreboardSportBranch.Basketball)]
-    [InlineData(ScoreboardSportBranch.Handball)]
-    [InlineData(ScoreboardSportBranch.Volleyball)]
-    public void StramatelFrameSplitAcrossChunksParsesBackPerSportLayout(ScoreboardSportBranch sport)
+    [InlineData(ScoreboardDataSourceMode.StramatelProtocol, ScoreboardSportBranch.Basketball)]
+    [InlineData(ScoreboardDataSourceMode.StramatelProtocol, ScoreboardSportBranch.Handball)]
+    [InlineData(ScoreboardDataSourceMode.StramatelProtocol, ScoreboardSportBranch.Volleyball)]
+    [InlineData(ScoreboardDataSourceMode.BodetProtocol, ScoreboardSportBranch.Handball)]
+    [InlineData(ScoreboardDataSourceMode.BodetProtocol, ScoreboardSportBranch.IceHockey)]
+    public void FrameSplitAcrossChunksParsesBackPerSportLayout(ScoreboardDataSourceMode mode, ScoreboardSportBranch sport)
     {
-        var s = Service(ScoreboardDataSourceMode.StramatelProtocol, sport);
-        var frame = ScoreboardProtocolService.BuildStramatel54Frame(sport, 6, 4, 23, 2, 61, 57, 4, 3, 2, 1);
+        var s = Service(mode, sport);
+        var frame = mode == ScoreboardDataSourceMode.BodetProtocol
+            ? ScoreboardProtocolService.BuildBodetFrame(sport, 6, 4, 23, 2, 61, 57, 4, 3, 2, 1)
+            : ScoreboardProtocolService.BuildStramatel54Frame(sport, 6, 4, 23, 2, 61, 57, 4, 3, 2, 1);
         FeedInChunks(s, new byte[] { 0x00, 0x41 }.Concat(frame).ToArray());
 
-        AssertFields(s, ("Period", "2"), ("HomeTimeouts", "2"), ("AwayTimeouts", "1"), ("HomeScore", "61"), ("AwayScore", "57"));
+        AssertFields(s, ("Period", "2"), ("HomeScore", "61"), ("AwayScore", "57"));
+        if (mode == ScoreboardDataSourceMode.BodetProtocol)
+        {
+            // Handball sends the clock in "01" and the scores in "02"; ice hockey sends both in "11".
+            AssertFields(s, ("Time", "6:04"), ("ClockState", "Running"), ("Horn", "0"));
+            if (sport == ScoreboardSportBranch.Handball) AssertFields(s, ("HomeTimeouts", "2"), ("AwayTimeouts", "1"));
+            return;
+        }
+        AssertFields(s, ("HomeTimeouts", "2"), ("AwayTimeouts", "1"));
         if (sport == ScoreboardSportBranch.Volleyball)
             AssertFields(s, ("HomeSets", "4"), ("AwaySets", "3"), ("Set1Score", "25-22"), ("Set3Score", "25-19"), ("Set4Score", ""));
         else
