@@ -70,8 +70,10 @@ namespace AlreDex.Desktop.Services
                 long now = Environment.TickCount64;
                 // The quiet time counts from whichever came later, the last decoded frame or the
                 // last speed change, so a new speed always gets a full four seconds before the
-                // next step.
-                if (now - Math.Max(lastFrame, lastChange) < 4000)
+                // next step. In custom/auto mode it also gets the protocol probe's time, so the
+                // probe that the speed change restarted can finish first.
+                int quietMs = ActiveMode == ScoreboardDataSourceMode.CustomAutoProtocol ? AutoDetectMaxProbeMs + AutoBaudWaitMs : AutoBaudWaitMs;
+                if (now - Math.Max(lastFrame, lastChange) < quietMs)
                 {
                     continue;
                 }
