@@ -210,6 +210,9 @@ namespace AlreDex.Desktop
             }
 
             SetConnectBusy(true);
+            // The setup card's path boxes name the node to write to; while nothing is configured
+            // the service keeps it as the pending path that the connect below saves.
+            _service.SetTargetPath(FirebaseLiveService.CombinePathAndSubBranch(TxtSetupPath.Text, TxtSetupSubPath.Text, _service.DatabaseUrl));
             // Cancellation after 20 seconds is caught below as OperationCanceledException and
             // reported as the generic connect error.
             using var timeout = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20));
@@ -241,6 +244,8 @@ namespace AlreDex.Desktop
                 SetConnectBusy(false);
             }
 
+            // As after saving the path, the main window's channels follow the connected path.
+            if (result.Success) _onPathSaved?.Invoke(_service.TargetPath);
             ShowSetupMessage(result.Message, !result.Success);
         }
 

@@ -323,7 +323,7 @@ namespace AlreDex.Desktop
         internal Button BtnFetchVmixFields = new();
         internal StackPanel PanelHttpOrCasparExtra = new();
         internal TextBlock LblOutputMethodOrLayer = new();
-        internal ComboBox CmbOutputHttpMethod = new();
+        internal ComboBox CmbOutputHttpMethod = new() { IsEditable = true };
         internal StackPanel PanelOutputFileTarget = new();
         internal TextBlock LblOutputFilePath = new();
         internal TextBox TxtOutputFilePath = new();

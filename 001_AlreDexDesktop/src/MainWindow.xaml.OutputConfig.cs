@@ -133,8 +133,8 @@ namespace AlreDex.Desktop
             }
 
             // Simulation outputs turn on only when an operator starts a simulation source by hand.
-            // A non-interactive start never enables them.
-            _simulationOutputsEnabled = interactive && _captureManager.IsSimulationSource;
+            // A non-interactive start, or one that failed, never enables them.
+            _simulationOutputsEnabled = interactive && started && _captureManager.IsSimulationSource;
             TxtActiveCaptureSummary.Text = _captureManager.ActiveSourceSummary;
             // A new source may have a different frame size, so the warp has to be prepared again
             // before the next frame is used.
@@ -307,6 +307,8 @@ namespace AlreDex.Desktop
             // The method combo shows the channel's own format, so saving keeps it.
             CmbOutputHttpMethod.SelectedItem = CmbOutputHttpMethod.Items.OfType<ComboBoxItem>()
                 .FirstOrDefault(item => item.Content?.ToString() == ch.HttpMethodFormat);
+            // A CasparCG channel shows its channel-layer in the same box.
+            if (ch.OutputType == ScoreboardOutputType.CasparCgApi) CmbOutputHttpMethod.Text = ch.CasparChannelLayer;
             CmbOutputPadding.SelectedIndex = (int)ch.Padding;
             ChkOutputOncePerSec.IsChecked = ch.SendOncePerSecond;
             ChkOutputEnabled.IsChecked = ch.Enabled;
@@ -396,6 +398,10 @@ namespace AlreDex.Desktop
             ch.VmixInputNumberOrName = ExtractCleanVmixInputValue(TxtOutputVmixInput.Text);
             // With no method item selected, the channel falls back to "POST JSON".
             ch.HttpMethodFormat = (CmbOutputHttpMethod.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "POST JSON";
+            // For CasparCG the box carries the channel-layer text ("1-20"); a method item left
+            // selected there is no layer, so the channel keeps its own.
+            if (ch.OutputType == ScoreboardOutputType.CasparCgApi && CmbOutputHttpMethod.SelectedItem == null)
+                ch.CasparChannelLayer = CmbOutputHttpMethod.Text.Trim();
             // The padding index is clamped to 0..2, so an empty selection stores mode 0.
             ch.Padding = (OutputPaddingMode)Math.Clamp(CmbOutputPadding.SelectedIndex, 0, 2);
             ch.SendOncePerSecond = ChkOutputOncePerSec.IsChecked == true;
