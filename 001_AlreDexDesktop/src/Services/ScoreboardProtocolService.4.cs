@@ -50,7 +50,7 @@ namespace AlreDex.Desktop.Services
 
         /// <summary>
         /// While no frame is decoded, step through the common speeds, trying
-        /// the next one after four quiet seconds.
+        /// the next one after four quiet seconds (eight in custom/auto mode).
         /// </summary>
         private async Task RunAutoBaudLoopAsync(string portName, CancellationToken ct)
         {
