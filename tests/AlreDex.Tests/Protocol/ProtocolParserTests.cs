@@ -170,14 +170,14 @@ public class ProtocolParserTests
         FeedInChunks(s, new byte[] { 0x00, 0x41 }.Concat(frame).ToArray());
 
         AssertFields(s, ("Period", "2"), ("HomeScore", "61"), ("AwayScore", "57"));
+        // Bodet's ice hockey message "11" carries no timeouts.
+        if (sport != ScoreboardSportBranch.IceHockey) AssertFields(s, ("HomeTimeouts", "2"), ("AwayTimeouts", "1"));
         if (mode == ScoreboardDataSourceMode.BodetProtocol)
         {
             // Handball sends the clock in "01" and the scores in "02"; ice hockey sends both in "11".
             AssertFields(s, ("Time", "6:04"), ("ClockState", "Running"), ("Horn", "0"));
-            if (sport == ScoreboardSportBranch.Handball) AssertFields(s, ("HomeTimeouts", "2"), ("AwayTimeouts", "1"));
             return;
         }
-        AssertFields(s, ("HomeTimeouts", "2"), ("AwayTimeouts", "1"));
         if (sport == ScoreboardSportBranch.Volleyball)
             AssertFields(s, ("HomeSets", "4"), ("AwaySets", "3"), ("Set1Score", "25-22"), ("Set3Score", "25-19"), ("Set4Score", ""));
         else
