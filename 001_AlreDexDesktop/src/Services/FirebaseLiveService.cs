@@ -362,12 +362,13 @@ public sealed partial class FirebaseLiveService : IDisposable
                 // count keeps advancing.
                 signal |= WantScore(name, value.Trim());
             }
-            // The score fields seen in the first loop come round again here; the reading then
-            // matches the confirmed value and only clears the pending entry.
+            // The score fields seen in the first loop are skipped here, so each reading counts
+            // once towards the confirm count.
             foreach (var kv in fields)
             {
                 if (string.Equals(kv.Key, "Time", StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(kv.Key, "ShotClock", StringComparison.OrdinalIgnoreCase) ||
+                    ScoreFields.Contains(kv.Key) ||
                     string.IsNullOrWhiteSpace(kv.Value) || kv.Value.StartsWith('['))
                     continue;
                 // Letter, digit or underscore only, non-empty, not a ticking

@@ -51,15 +51,15 @@ public sealed class FirebaseLiveTests : IDisposable
         }
     }
 
-    private void ObserveScore(string home, string time = "08:30", bool running = false) =>
+    private void ObserveScore(string home, string time = "08:30", bool running = false, string away = "9", int confirm = 1) =>
         _live.Observe(new Dictionary<string, string>
         {
             ["Time"] = time,
             ["ShotClock"] = "24",
             ["HomeScore"] = home,
-            ["AwayScore"] = "9",
+            ["AwayScore"] = away,
             ["Period"] = "2"
-        }, running, 1, "Basketball");
+        }, running, confirm, "Basketball");
 
     private async Task ConnectAndWriteAsync()
     {
@@ -143,6 +143,20 @@ public sealed class FirebaseLiveTests : IDisposable
 
         await WaitFor(() => (string?)_server.Read(Path0 + "/HomeScore") == "13");
         Assert.Null(_server.Read(Path0 + "/AwayScore"));
+    }
+
+    [Fact]
+    public async Task WithTwoConfirmingReadingsOneFlickeredScoreIsNotSent()
+    {
+        await ConnectAndWriteAsync();
+
+        // The away score reads 10 twice and is confirmed; the home score flickers to 18 once.
+        ObserveScore("12", away: "10", confirm: 2);
+        ObserveScore("18", away: "10", confirm: 2);
+
+        await WaitFor(() => (string?)_server.Read(Path0 + "/AwayScore") == "10");
+        await Task.Delay(300);
+        Assert.Equal("12", (string?)_server.Read(Path0 + "/HomeScore"));
     }
 
     [Fact]
