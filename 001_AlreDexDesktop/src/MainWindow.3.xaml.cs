@@ -572,11 +572,12 @@ namespace AlreDex.Desktop
             if (_draggingCornerIndex >= 0 && e.LeftButton == MouseButtonState.Pressed)
             {
                 OpenCvSharp.Point pos = GetImagePixelPoint(ImgCameraSource, e, 960, 540);
-                // Corners are kept 5 pixels inside the 960x540 frame, i.e. X in 5..955 and Y in
-                // 5..535.
+                // Corners are kept 5 pixels inside the shown frame (960x540 until one is shown),
+                // i.e. X in 5..1915 and Y in 5..1075 for a 1920x1080 source.
+                var shown = ImgCameraSource.Source as System.Windows.Media.Imaging.BitmapSource;
                 _corners[_draggingCornerIndex] = new Point2f(
-                    Math.Clamp(pos.X, 5f, 955f),
-                    Math.Clamp(pos.Y, 5f, 535f));
+                    Math.Clamp(pos.X, 5f, Math.Max(5f, (shown?.PixelWidth ?? 960) - 5f)),
+                    Math.Clamp(pos.Y, 5f, Math.Max(5f, (shown?.PixelHeight ?? 540) - 5f)));
                 _warpNeedsPrepare = true; // board corners moved — rebuild the remap lookup map
                 // Clearing the field checksums forces every field to be recognized again after the
                 // warp changes.

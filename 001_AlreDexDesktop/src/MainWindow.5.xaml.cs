@@ -504,11 +504,13 @@ public partial class MainWindow
             int bottom = _interactingOriginalRect.Bottom;
 
             // Each moved edge stays at least 12 px from the opposite edge and inside the warped
-            // board, so a resize can never flip or collapse the box.
-            if ((_activeResizeEdge & ResizeEdge.Left) != 0) left = Math.Clamp(_interactingOriginalRect.Left + dx, 0, right - 12);
-            if ((_activeResizeEdge & ResizeEdge.Right) != 0) right = Math.Clamp(_interactingOriginalRect.Right + dx, left + 12, wW);
-            if ((_activeResizeEdge & ResizeEdge.Top) != 0) top = Math.Clamp(_interactingOriginalRect.Top + dy, 0, bottom - 12);
-            if ((_activeResizeEdge & ResizeEdge.Bottom) != 0) bottom = Math.Clamp(_interactingOriginalRect.Bottom + dy, top + 12, wH);
+            // board, so a resize can never flip or collapse the box. Beside a board edge with less
+            // than 12 px left, the moved edge stops at the board edge; the rectangle below still
+            // makes the box 12 px.
+            if ((_activeResizeEdge & ResizeEdge.Left) != 0) left = Math.Clamp(_interactingOriginalRect.Left + dx, 0, Math.Max(0, right - 12));
+            if ((_activeResizeEdge & ResizeEdge.Right) != 0) right = Math.Clamp(_interactingOriginalRect.Right + dx, Math.Min(left + 12, wW), wW);
+            if ((_activeResizeEdge & ResizeEdge.Top) != 0) top = Math.Clamp(_interactingOriginalRect.Top + dy, 0, Math.Max(0, bottom - 12));
+            if ((_activeResizeEdge & ResizeEdge.Bottom) != 0) bottom = Math.Clamp(_interactingOriginalRect.Bottom + dy, Math.Min(top + 12, wH), wH);
 
             var updatedRect = new OpenCvSharp.Rect(left, top, Math.Max(12, right - left), Math.Max(12, bottom - top));
 

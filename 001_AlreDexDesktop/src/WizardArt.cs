@@ -307,9 +307,10 @@ namespace AlreDex.Desktop
                     image.EndInit();
                     return new Image { Source = image, Height = 104, Stretch = Stretch.Uniform };
                 }
-                catch (Exception ex) when (ex is System.IO.IOException || ex is NotSupportedException || ex is UriFormatException)
+                catch (Exception ex) when (ex is System.IO.IOException || ex is NotSupportedException || ex is FormatException || ex is UnauthorizedAccessException)
                 {
-                    // Fall back to the drawing rather than showing a broken image.
+                    // Fall back to the drawing rather than showing a broken image. FormatException
+                    // covers a bad address and a corrupt file (FileFormatException).
                     Services.AppLog.Warn("Console photo could not be read: " + ex.Message);
                 }
             }
