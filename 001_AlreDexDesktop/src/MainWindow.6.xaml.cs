@@ -175,12 +175,13 @@ namespace AlreDex.Desktop
             // SaveLastSessionSilently exits without writing.
             bool prev = _isInitializing;
             _isInitializing = true;
+            bool restored = true;
             try
             {
 
                 // Any parse or type error in this block, for example GetInt32 on a string, ends
-                // the rest of the restore without telling the user. Settings applied before the
-                // error stay applied, and the method still returns true.
+                // the rest of the restore. Settings applied before the error stay applied, and
+                // the method returns false, so no success is reported.
                 using var doc = JsonDocument.Parse(json);
                 var root = doc.RootElement;
 
@@ -312,7 +313,7 @@ namespace AlreDex.Desktop
                     }
                 }
             }
-            catch { }
+            catch { restored = false; }
             finally
             {
                 _isInitializing = prev;
@@ -339,7 +340,7 @@ namespace AlreDex.Desktop
             RefreshOutputsListUi();
             RebuildVmixFieldMappingRows();
             UpdateDrawModeUi();
-            return true;
+            return restored;
         }
 
         // Sync sliders and configuration flags after loading any profile file

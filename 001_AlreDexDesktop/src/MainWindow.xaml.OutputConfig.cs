@@ -456,7 +456,8 @@ namespace AlreDex.Desktop
                     {
                         SourceKey = field.Key,
                         SourceDisplay = field.DisplayName,
-                        TargetFieldName = field.VmixFieldName
+                        // The global entry holds the target in all three cases, the default too.
+                        TargetFieldName = _outputService.GlobalFieldMapping[field.Key]
                     });
                 }
                 return;

@@ -443,6 +443,8 @@ public partial class SetupWizardWindow : CoreWindow
     {
         SetHeader("wizard.console_title", "wizard.console_hint");
         StartTiles(3);
+        // Only the custom tile sets this again, so a later other choice opens the data tab.
+        _manualDefinition = false;
         void PickConsole(ScoreboardDataSourceMode mode, string name)
         {
             _selection.Protocol = mode;

@@ -31,10 +31,12 @@ namespace AlreDex.Desktop.Vision
             {
                 if (_name != value)
                 {
-                    _name = value;
                     // Keep a default vMix field name in sync with the field name ONLY
-                    // while it has not been customised yet.
-                    if (string.IsNullOrWhiteSpace(_vmixFieldName) && !string.IsNullOrWhiteSpace(_name))
+                    // while it has not been customised yet; a stored "<old name>.Text" is
+                    // still the default.
+                    bool isDefault = string.IsNullOrWhiteSpace(_vmixFieldName) || _vmixFieldName == _name + ".Text";
+                    _name = value;
+                    if (isDefault && !string.IsNullOrWhiteSpace(_name))
                     {
                         // Auto-naming happens only while no custom name is stored, so renaming a
                         // field never overwrites a name the user typed. Example: Name "Shot_Clock"

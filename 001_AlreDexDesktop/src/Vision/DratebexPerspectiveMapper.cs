@@ -151,10 +151,13 @@ namespace AlreDex.Desktop.Vision
                 }
             });
 
-            // Clone so the maps own their data instead of wrapping the arrays.
+            // Clone so the maps own their data instead of wrapping the arrays; the wrappers are
+            // disposed, which unpins the arrays.
             ResetMap();
-            _mapX = Mat.FromPixelData(outH, outW, MatType.CV_32FC1, xs).Clone();
-            _mapY = Mat.FromPixelData(outH, outW, MatType.CV_32FC1, ys).Clone();
+            using var wrapX = Mat.FromPixelData(outH, outW, MatType.CV_32FC1, xs);
+            using var wrapY = Mat.FromPixelData(outH, outW, MatType.CV_32FC1, ys);
+            _mapX = wrapX.Clone();
+            _mapY = wrapY.Clone();
             _srcSize = srcFrame.Size();
             _outSize = new OpenCvSharp.Size(outW, outH);
             _isReady = true;
