@@ -3,7 +3,7 @@ using System.Windows;
 namespace AlreDex.Installer;
 
 /// <summary>
-/// Kurulum sihirbazı uygulama giriş noktası.
+/// Application entry point of the setup wizard.
 /// </summary>
 public partial class App : Application
 {

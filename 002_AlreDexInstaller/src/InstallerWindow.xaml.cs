@@ -14,7 +14,7 @@ using Microsoft.Win32;
 namespace AlreDex.Installer;
 
 /// <summary>
-/// Çok dilli kurulum sihirbazı penceresi; gömülü paketi çıkarır, kısayolları ve kaldırma kaydını oluşturur.
+/// Multilingual setup wizard window; extracts the embedded package and creates the shortcuts and the uninstall entry.
 /// </summary>
 public partial class InstallerWindow : Window
 {
@@ -365,7 +365,7 @@ $s.Save()";
     /// </summary>
     private static void RemovePreviousVersion(string targetDir)
     {
-        // Sadece uygulama dosyalarını sil, exports klasörünü koru!
+        // Delete only the application files, keep the exports folder!
         foreach (string dir in Directory.GetDirectories(targetDir))
         {
             if (!Path.GetFileName(dir).Equals("exports", StringComparison.OrdinalIgnoreCase))
@@ -398,7 +398,7 @@ $s.Save()";
             }
             catch
             {
-                // Yetki veya PID hataları çalışan uygulama algılamayı bozmaz.
+                // Permission or PID errors do not break detection of the running app.
             }
         }
 
@@ -428,7 +428,7 @@ $s.Save()";
             }
             catch
             {
-                // Process kapanırken denetimden çıkarsa dosya yazma adımı hatayı gösterir.
+                // If the process slips out of reach while closing, the file writing step shows the error.
             }
         }
     }
@@ -495,7 +495,7 @@ $s.Save()";
         }
         catch
         {
-            // Standart kullanıcı yetkisi LocalMachine uninstall kaydına yetmezse CurrentUser kaydı kullanılır.
+            // If standard user rights are not enough for the LocalMachine uninstall entry, the CurrentUser entry is used.
         }
 
         try
@@ -508,7 +508,7 @@ $s.Save()";
         }
         catch
         {
-            // Windows uninstall kaydı uygulamayı çalıştırmayı engelleyecek kritik bir hata değildir.
+            // The Windows uninstall entry is not a critical error that would keep the app from running.
         }
     }
 
