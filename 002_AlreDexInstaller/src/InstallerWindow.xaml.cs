@@ -21,7 +21,7 @@ public partial class InstallerWindow : Window
     private bool _installFinished;
     private const string UninstallKeyPath = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\AlreDexPro";
     private string _lang = "tr";
-    private Dictionary<string, JsonElement> _dict = new Dictionary<string, JsonElement>();
+    private Dictionary<string, JsonElement> _translations = new Dictionary<string, JsonElement>();
     private string _installedExePath = "";
     private bool _systemIntegration = true;
 
@@ -77,12 +77,12 @@ public partial class InstallerWindow : Window
             {
                 // The dictionary is cleared only after a valid "installer" object is found, so a
                 // broken file keeps the old strings.
-                _dict.Clear();
+                _translations.Clear();
                 foreach (JsonProperty prop in inst.EnumerateObject())
                 {
                     // Clone detaches each value from the JsonDocument, which is disposed at the
                     // end of this method.
-                    _dict[prop.Name] = prop.Value.Clone();
+                    _translations[prop.Name] = prop.Value.Clone();
                 }
             }
         }
@@ -91,7 +91,7 @@ public partial class InstallerWindow : Window
 
     private string T(string key, string fallback = "")
     {
-        if (_dict.TryGetValue(key, out var val) && val.ValueKind == JsonValueKind.String)
+        if (_translations.TryGetValue(key, out var val) && val.ValueKind == JsonValueKind.String)
         {
             return val.GetString() ?? fallback;
         }
@@ -276,9 +276,9 @@ public partial class InstallerWindow : Window
 
             if (_systemIntegration && ChkStartMenuShortcut.IsChecked == true)
             {
-                string sfDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), "DRATEBEX Media");
-                Directory.CreateDirectory(sfDir);
-                string lnkPath = Path.Combine(sfDir, "DRATEBEX Scoreboard Pro.lnk");
+                string startMenuDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), "DRATEBEX Media");
+                Directory.CreateDirectory(startMenuDir);
+                string lnkPath = Path.Combine(startMenuDir, "DRATEBEX Scoreboard Pro.lnk");
                 CreateWindowsShortcut(lnkPath, _installedExePath, targetDir, iconPath, "DRATEBEX Scoreboard Pro");
                 AppendLog("Başlat Menüsü kısayolu oluşturuldu: " + lnkPath);
             }
@@ -346,12 +346,12 @@ $s.WorkingDirectory = '{workingDir.Replace("'", "''")}'
 $s.IconLocation = '{iconPath.Replace("'", "''")}'
 $s.Description = '{description.Replace("'", "''")}'
 $s.Save()";
-            var psExe = new ProcessStartInfo("powershell.exe", $"-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command \"{ps}\"")
+            var startInfo = new ProcessStartInfo("powershell.exe", $"-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command \"{ps}\"")
             {
                 CreateNoWindow = true,
                 UseShellExecute = false
             };
-            using var p = Process.Start(psExe);
+            using var p = Process.Start(startInfo);
             // Waits at most four seconds; the shortcut is best effort and failures are swallowed.
             p?.WaitForExit(4000);
         }
