@@ -242,8 +242,7 @@ public partial class InstallerWindow : Window
 
                             // Extraction fills 0–85% of the bar; the remaining steps jump to 92
                             // and 100. For example, entry 30 of 60 gives 30 * 85 / 60 = 42.5.
-                            double pct = (current * 85.0) / total;
-                            PbProgress.Value = pct;
+                            PbProgress.Value = (current * 85.0) / total;
                             // The log gets every 15th file plus the last, which keeps large
                             // packages from flooding the text box.
                             if (current % 15 == 0 || current == total)
