@@ -40,10 +40,10 @@ public partial class InstallerWindow : Window
         string[] args = Environment.GetCommandLineArgs();
         // "/D=" takes the rest of the argument as the folder, minus surrounding quotes, and
         // overrides the Program Files default.
-        string customDir = Array.Find(args, a => a.StartsWith("/D=", StringComparison.OrdinalIgnoreCase));
-        if (customDir != null)
+        string customDirArg = Array.Find(args, a => a.StartsWith("/D=", StringComparison.OrdinalIgnoreCase));
+        if (customDirArg != null)
         {
-            TxtInstallDir.Text = customDir[3..].Trim('"');
+            TxtInstallDir.Text = customDirArg[3..].Trim('"');
         }
 
         _systemIntegration = !Array.Exists(args, a => a.Equals("--no-system-integration", StringComparison.OrdinalIgnoreCase));
