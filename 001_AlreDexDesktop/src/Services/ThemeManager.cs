@@ -5,8 +5,9 @@ using System.Windows.Media;
 namespace AlreDex.Desktop.Services
 {
     /// <summary>
-    /// 全局主题切换中枢：在运行时替换应用资源中的画刷（Light/Dark，默认 Light）。
-    /// 页面里所有用到 DynamicResource（bg/border/text/accent ...）的控件都会随之即时换色。
+    /// Global theme switching hub: replaces the brushes in the application resources at runtime
+    /// (Light/Dark, Light by default). Every control on a page that uses a DynamicResource
+    /// (bg/border/text/accent ...) changes colour at once.
     /// </summary>
     public static class ThemeManager
     {
@@ -32,7 +33,7 @@ namespace AlreDex.Desktop.Services
 
             if (CurrentTheme == "dark")
             {
-                // ── 深色 ────────────────────────
+                // ── Dark ────────────────────────
                 SetBrush(res, "BgMainBrush", "#0D1015");
                 // Eight-digit values are ARGB, with alpha first; for example #B30E1116 draws
                 // 0E1116 at about 70% opacity.
@@ -61,7 +62,7 @@ namespace AlreDex.Desktop.Services
             }
             else
             {
-                // ── 浅色 ──────────────────
+                // ── Light ──────────────────
                 SetBrush(res, "BgMainBrush", "#F3F4F6");
                 SetBrush(res, "BgHeaderBrush", "#CCFFFFFF");
                 SetBrush(res, "BgCardBrush", "#E6FFFFFF");
@@ -76,7 +77,8 @@ namespace AlreDex.Desktop.Services
                 SetBrush(res, "TextPrimaryBrush", "#14181F");
                 SetBrush(res, "TextSecondaryBrush", "#5B6472");
                 SetBrush(res, "TextMutedBrush", "#8C95A3");
-                // 醇厚蓝主色在白底上反而偏灰，改用饱和深蓝确保可读性
+                // The rich blue accent looks greyish on a white background, so a saturated deep blue
+                // is used for readability.
                 SetBrush(res, "AccentCyanBrush", "#2B6FE0");
                 SetBrush(res, "AccentEmeraldBrush", "#1E9A5A");
                 SetBrush(res, "AccentRoseBrush", "#D23B40");
@@ -84,7 +86,7 @@ namespace AlreDex.Desktop.Services
                 SetBrush(res, "AccentSoftBrush", "#E3EDFD");
             }
 
-            // 通知订阅者主题已切换
+            // Notify subscribers that the theme has changed
             ThemeChanged?.Invoke(CurrentTheme);
         }
 
