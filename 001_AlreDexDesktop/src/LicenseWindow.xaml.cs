@@ -357,17 +357,17 @@ public partial class LicenseWindow : Window
 
     private async Task ShowActivateAsync()
     {
-        var i = _info!;
+        var info = _info!;
         var pars = new Dictionary<string, string>
         {
-            ["days"] = i.DaysLeft.ToString(),
-            ["trial_days"] = i.TrialDays.ToString(),
-            ["date"] = i.ExpiresAtUtc?.ToLocalTime().ToString("d") ?? "-",
-            ["plan"]= PlanName(i.Plan),
-            ["key"] = i.LicenseKey ?? "-",
-            ["support"] = i.SupportEmail,
+            ["days"] = info.DaysLeft.ToString(),
+            ["trial_days"] = info.TrialDays.ToString(),
+            ["date"] = info.ExpiresAtUtc?.ToLocalTime().ToString("d") ?? "-",
+            ["plan"]= PlanName(info.Plan),
+            ["key"] = info.LicenseKey ?? "-",
+            ["support"] = info.SupportEmail,
         };
-        var stateKey = i.Status switch
+        var stateKey = info.Status switch
         {
             LicenseStatus.Trial => "trial",
             LicenseStatus.Active => "active",
@@ -380,7 +380,7 @@ public partial class LicenseWindow : Window
 
         TxtActivateTitle.Text = T($"state_{stateKey}_title", pars);
         TxtActivateBody.Text = T($"state_{stateKey}_body", pars);
-        TxtActivateTitle.Foreground = (Brush)FindResource(i.CanUse ? "AccentEmeraldBrush" : "AccentRoseBrush");
+        TxtActivateTitle.Foreground = (Brush)FindResource(info.CanUse ? "AccentEmeraldBrush" : "AccentRoseBrush");
         TxtKeyStatus.Text = "";
 
         Show(PageActivate);
@@ -487,16 +487,16 @@ public partial class LicenseWindow : Window
 
     private void ShowStarted()
     {
-        var i = _info!;
+        var info = _info!;
         var pars = new Dictionary<string, string>
         {
-            ["days"] = i.DaysLeft.ToString(),
-            ["date"] = i.ExpiresAtUtc?.ToLocalTime().ToString("d") ?? "-",
+            ["days"] = info.DaysLeft.ToString(),
+            ["date"] = info.ExpiresAtUtc?.ToLocalTime().ToString("d") ?? "-",
         };
         TxtStartedTitle.Text = T("started_title", pars);
-        TxtStartedBody.Text = T("started_body", pars) + (string.IsNullOrEmpty(i.LicenseKey)
+        TxtStartedBody.Text = T("started_body", pars) + (string.IsNullOrEmpty(info.LicenseKey)
             ? ""
-            : "\n\n" + T("started_key", new Dictionary<string, string> { ["key"] = i.LicenseKey! }));
+            : "\n\n" + T("started_key", new Dictionary<string, string> { ["key"] = info.LicenseKey! }));
         Show(PageStarted);
     }
 
@@ -696,8 +696,8 @@ public partial class LicenseWindow : Window
         });
 
         // SWIFT is optional. An empty value hides both its label and its box.
-        var swift = order.Swift != "";
-        LblDoneSwift.Visibility = TxtDoneSwift.Visibility = swift ? Visibility.Visible : Visibility.Collapsed;
+        var hasSwift = order.Swift != "";
+        LblDoneSwift.Visibility = TxtDoneSwift.Visibility = hasSwift ? Visibility.Visible : Visibility.Collapsed;
         TxtDoneSwift.Text = order.Swift;
 
         // The payment was already reported for this order: say so.
