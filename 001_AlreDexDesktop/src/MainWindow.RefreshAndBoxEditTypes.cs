@@ -21,8 +21,8 @@ namespace AlreDex.Desktop
         };
 
         /// <summary>
-        /// Throttle für UI-Refresh nach Protokollwechsel: Mehrere wandern in
-        /// einen einzigen Render-Frame.
+        /// Throttle for the UI refresh after a protocol change: several requests go into
+        /// a single render frame.
         /// </summary>
         private void ScheduleProtocolRefreshSoon()
         {
