@@ -388,11 +388,11 @@ namespace AlreDex.Desktop
             bool enabled = _outputService.Channels.Any(c => c.Enabled && c.OutputType == ScoreboardOutputType.FirebaseRealtimeDb);
             if (!enabled) return;
 
-            // A forced push always uses 1 Hz. Simulation mode observes at 3 Hz, since its values
-            // change every clock tick, and every other source uses 1 Hz.
-            int writeHz = forceImmediate ? 1 : ((_protocolService.ActiveMode == ScoreboardDataSourceMode.CameraOcr ? _captureManager.IsSimulationSource : _protocolService.TransportType == ProtocolTransportType.Simulation) ? 3 : 1);
-            var preFormattedPrefix = _protocolService.SportBranch.ToString();
-            _firebaseLive.Observe(fields, _protocolService.ReadClockRunningFlag(fields), writeHz, preFormattedPrefix);
+            // A forced push confirms a value on its first reading. Simulation mode needs 3 equal
+            // readings, since its values change every clock tick, and every other source needs 1.
+            int confirmReadings = forceImmediate ? 1 : ((_protocolService.ActiveMode == ScoreboardDataSourceMode.CameraOcr ? _captureManager.IsSimulationSource : _protocolService.TransportType == ProtocolTransportType.Simulation) ? 3 : 1);
+            var sport = _protocolService.SportBranch.ToString();
+            _firebaseLive.Observe(fields, _protocolService.ReadClockRunningFlag(fields), confirmReadings, sport);
         }
 
         private void OpenSetupWizard()
