@@ -283,7 +283,7 @@ namespace AlreDex.Desktop
                     firebaseChannel.TargetHostOrUrl = path;
                 }
 
-                if (CmbOutputType?.SelectedIndex == 14)
+                if (CmbOutputType?.SelectedIndex == (int)ScoreboardOutputType.FirebaseRealtimeDb)
                 {
                     FirebaseLiveService.SplitPathAndSubBranch(path, out string baseBranch, out string subBranch, _firebaseLive.DatabaseUrl);
                     if (TxtOutputHostOrUrl != null) TxtOutputHostOrUrl.Text = baseBranch;
