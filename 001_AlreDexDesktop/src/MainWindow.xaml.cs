@@ -67,7 +67,7 @@ namespace AlreDex.Desktop
         /// </summary>
         private int _simTotalSeconds = 720 * 10;
         /// <summary>
-        /// Simulated shot clock in tenths of a second, so 240 means 24.0 seconds.
+        /// Simulated shot clock in whole seconds.
         /// </summary>
         private int _simShotClock = 240;
         private int _simHomeScore = 0;
