@@ -149,7 +149,7 @@ namespace AlreDex.Desktop
     public partial class MainWindow
     {
         // =====================================================================
-        // PESTAÑA 4: OUTPUTS (SALIDAS)
+        // TAB 3: OUTPUTS
         // =====================================================================
         private void InitializeOutputTabUi()
         {
@@ -264,7 +264,7 @@ namespace AlreDex.Desktop
             if (PanelHttpOrCasparExtra != null)
                 PanelHttpOrCasparExtra.Visibility = (typeSelected == ScoreboardOutputType.CasparCgApi || typeSelected == ScoreboardOutputType.HttpClient) ? Visibility.Visible : Visibility.Collapsed;
 
-            // Autorellenar un nombre/path por defecto si se selecciona archivo y está vacío
+            // Auto-fill a default name/path when a file type is selected and the box is empty
             if (isFileBased && string.IsNullOrWhiteSpace(TxtOutputFilePath.Text))
             {
                 TxtOutputFilePath.Text = typeSelected switch
@@ -394,7 +394,7 @@ namespace AlreDex.Desktop
                 _firebaseLive.SetTargetPath(ch.TargetHostOrUrl);
             }
             ch.TargetFilePathOrFolder = TxtOutputFilePath.Text.Trim();
-            // Guardar solo el número/ID de la entrada (ignorar metadata concatenada en ComboBox editable)
+            // Store only the input's number/ID (ignore metadata appended in the editable ComboBox)
             ch.VmixInputNumberOrName = ExtractCleanVmixInputValue(TxtOutputVmixInput.Text);
             // With no method item selected, the channel falls back to "POST JSON".
             ch.HttpMethodFormat = (CmbOutputHttpMethod.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "POST JSON";
@@ -417,16 +417,16 @@ namespace AlreDex.Desktop
         {
             if (string.IsNullOrWhiteSpace(raw)) return "1";
             string trimmed = raw.Trim();
-            // Si es un item discovered con formato "N - Título", extraer el número
+            // If it is a discovered item in the form "N - Title", extract the number
             int sep = trimmed.IndexOf(" - ", StringComparison.Ordinal);
             if (sep > 0) return trimmed.Substring(0, sep).Trim();
             return trimmed;
         }
 
         // =====================================================================
-        // PESTAÑA 5: FIELD MAPPING (MAPEO DE CAMPOS)
+        // TAB 3: FIELD MAPPING
         // =====================================================================
-        // Regenera filas de mapeo de manera segura y preservando asignaciones personalizadas guardadas del usuario
+        // Rebuilds the mapping rows safely, preserving the user's saved custom assignments
         private void RebuildVmixFieldMappingRows()
         {
             VmixFieldMappingRows.Clear();
@@ -463,7 +463,7 @@ namespace AlreDex.Desktop
                 return;
             }
 
-            // Refrescar mapeo base con los campos activos de OCR
+            // Refresh the base mapping with the active OCR fields
             foreach (var f in _ocrPipeline.Fields)
             {
                 if (!string.IsNullOrWhiteSpace(f.VmixFieldName))
@@ -476,7 +476,7 @@ namespace AlreDex.Desktop
                 }
             }
             
-            // Asegurar campos de presets dinámicos si no están registrados
+            // Make sure the dynamic preset fields are registered
             if (!_outputService.GlobalFieldMapping.ContainsKey("HomeName")) _outputService.GlobalFieldMapping["HomeName"] = "HomeName.Text";
             if (!_outputService.GlobalFieldMapping.ContainsKey("AwayName")) _outputService.GlobalFieldMapping["AwayName"] = "AwayName.Text";
 
@@ -507,7 +507,7 @@ namespace AlreDex.Desktop
             }
         }
 
-        // Aplica cambios individuales de mapeo
+        // Applies individual mapping changes
         private void ApplySingleVmixFieldMapping(string sourceKey, string? newTargetField)
         {
             if (string.IsNullOrWhiteSpace(sourceKey)) return;
@@ -515,10 +515,10 @@ namespace AlreDex.Desktop
             // A blank target resets the key to "Key.Text", e.g. "Score" becomes "Score.Text".
             string cleanedTarget = string.IsNullOrWhiteSpace(newTargetField) ? (sourceKey + ".Text") : newTargetField.Trim();
 
-            // Actualizar global
+            // Update global
             _outputService.GlobalFieldMapping[sourceKey] = cleanedTarget;
 
-            // Actualizar todos los canales existentes para mantener resiliencia
+            // Update all existing channels to keep them resilient
             foreach (var ch in _outputService.Channels)
             {
                 // This overwrites the key's mapping in every channel, including any per-channel
@@ -526,7 +526,7 @@ namespace AlreDex.Desktop
                 ch.FieldMapping[sourceKey] = cleanedTarget;
             }
 
-            // Sincronizar la región activa del pipeline para persistir los cambios de nombre
+            // Sync the pipeline's active region so the name changes persist
             var regionMatch = _ocrPipeline.Fields.FirstOrDefault(f => string.Equals(f.Name, sourceKey, StringComparison.OrdinalIgnoreCase));
             if (regionMatch != null && regionMatch.VmixFieldName != cleanedTarget)
             {
@@ -545,7 +545,7 @@ namespace AlreDex.Desktop
                 matchingRow.TargetFieldName = cleanedTarget;
             }
             
-            // Asegurar que el parámetro resultante esté en la lista descubierta del ComboBox
+            // Ensure the resulting parameter is in the ComboBox's discovered list
             if (!DiscoveredVmixFieldNames.Contains(cleanedTarget))
             {
                 DiscoveredVmixFieldNames.Add(cleanedTarget);
@@ -582,13 +582,13 @@ namespace AlreDex.Desktop
             // combo can change its Text.
             string prevInput = ExtractCleanVmixInputValue(TxtOutputVmixInput.Text);
 
-            // Popular ComboBox editable con objetos VmixTitleInputInfo (ToString devuelve "N - Título")
+            // Fill the editable ComboBox with VmixTitleInputInfo objects (ToString returns "N - Title")
             TxtOutputVmixInput.Items.Clear();
             foreach (var inputInfo in inputs)
             {
                 TxtOutputVmixInput.Items.Add(inputInfo);
 
-                // Registrar campos de texto de cada entrada en la lista de campos descubiertos
+                // Register each input's text fields in the discovered field list
                 foreach (var fieldName in inputInfo.TextFields)
                 {
                     if (!DiscoveredVmixFieldNames.Contains(fieldName))

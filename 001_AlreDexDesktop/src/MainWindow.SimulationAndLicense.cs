@@ -14,7 +14,7 @@ namespace AlreDex.Desktop
 {
     public partial class MainWindow : Window
     {
-        #region Simulador Temporizador
+        #region Simulation Timer
         private void BtnToggleSimClock_Click(object sender, RoutedEventArgs e)
         {
             _simRunning = !_simRunning;
@@ -85,7 +85,7 @@ namespace AlreDex.Desktop
             Process.Start(new ProcessStartInfo(_licenseService.WebPanelUrl + "?overlay=1") { UseShellExecute = true });
         }
 
-        #region Licencias
+        #region Licenses
         private void BtnOpenLicenseDialog_Click(object sender, RoutedEventArgs e) => OpenLicenseWindow();
 
         private void BtnPurchaseNew_Click(object sender, RoutedEventArgs e) => OpenLicenseWindow();
