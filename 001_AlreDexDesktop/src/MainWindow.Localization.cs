@@ -30,7 +30,7 @@ namespace AlreDex.Desktop
             // is shown in place of a null Content.
             BtnNavTab1.Content = I18nService.T("tabs.tab1_capture_corners") ?? "";
             // The second tab holds either the protocol field table or the OCR digit setup, and the
-            // caption follows _protocolService.ActiveMode. Any mode other than None counts as
+            // caption follows _protocolService.ActiveMode. Any mode other than CameraOcr counts as
             // protocol, so switching the mode without re-running this leaves the old caption
             // showing.
             BtnNavTab2.Content = _protocolService.ActiveMode != ScoreboardDataSourceMode.CameraOcr ? I18nService.T("tabs.tab2_protocol_fields") : I18nService.T("tabs.tab2_ocr_digits");
@@ -267,7 +267,7 @@ namespace AlreDex.Desktop
             // because its label follows that key.
             BtnStopCapture.Content = I18nService.T("capture.btn_start_simulation");
             // The start button names either a console connection or a video capture. It uses the
-            // same rule as the second tab: any protocol mode other than None.
+            // same rule as the second tab: any mode other than CameraOcr.
             BtnStartCapture.Content = _protocolService.ActiveMode != ScoreboardDataSourceMode.CameraOcr ? I18nService.T("protocol.btn_start_connection") : I18nService.T("capture.btn_start_capture");
 
             // The summary text comes from the capture manager and is left untranslated. The only

@@ -40,7 +40,7 @@ public partial class MainWindow
 
     /// <summary>
     /// In protocol modes, each active field is reset to "Key.Text" and copied into the global
-    /// mapping. ExternalXmlFile resets the service defaults from the OCR field names instead.
+    /// mapping. CameraOcr resets the service defaults from the OCR field names instead.
     /// </summary>
     private void BtnResetVmixFieldMappings_Click(object sender, RoutedEventArgs e)
     {
@@ -209,7 +209,7 @@ public partial class MainWindow
     /// <summary>
     /// For protocol modes, field values come from OCR or the protocol, and only missing or blank
     /// team names are filled from the UI. Where a dictionary is passed in, it is changed in place.
-    /// For ExternalXmlFile, values start from the big display boxes, and OCR values overwrite them
+    /// For CameraOcr, values start from the big display boxes, and OCR values overwrite them
     /// unless blank or starting with "[".
     /// </summary>
     private Dictionary<string, string> BuildCurrentOutputFieldsDictionary(Dictionary<string, string>? ocrRecognized = null)
