@@ -372,9 +372,9 @@ namespace AlreDex.Desktop
         internal TextBox TxtAwayTeamName = new();
         internal TextBlock TxtAwayScoreBig = new();
         internal TextBlock LblLiveMonitorLeft = new();
-        internal Image ImgWarpedPreviewTab3 = new();
+        internal Image ImgWarpedPreviewTab4 = new();
         internal TextBlock LblLiveMonitorRight = new();
-        internal Image ImgPreprocessedPreviewTab3 = new();
+        internal Image ImgPreprocessedPreviewTab4 = new();
 
         // ── tab 5: license ──
         internal Grid ViewTab5LicenseSystem = new();
@@ -779,8 +779,8 @@ namespace AlreDex.Desktop
                     Stack(LblGameClock, TxtGameClockBig, LblShotClock, TxtShotClockBig, LblPeriod, TxtPeriodBig),
                     Stack(TxtAwayTeamName, TxtAwayScoreBig, Row(btnAwayMinus1, btnAwayPlus1, btnAwayPlus2, btnAwayPlus3))),
                 Row(
-                    Stack(LblLiveMonitorLeft, ImgWarpedPreviewTab3),
-                    Stack(LblLiveMonitorRight, ImgPreprocessedPreviewTab3))));
+                    Stack(LblLiveMonitorLeft, ImgWarpedPreviewTab4),
+                    Stack(LblLiveMonitorRight, ImgPreprocessedPreviewTab4))));
 
             // ── tab 5 layout ──
             Fill(ViewTab5LicenseSystem, Stack(LblLicenseCardTitle, LblTab5Subtitle,

@@ -467,8 +467,8 @@ namespace AlreDex.Desktop
                     }
                     else if (_activeTabIndex == 4)
                     {
-                        UpdateImageInPlace(ImgWarpedPreviewTab3, ref _bmpAnnotatedWarped, annotatedWarp);
-                        UpdateImageInPlace(ImgPreprocessedPreviewTab3, ref _bmpAnnotatedBinary, annotatedBinary);
+                        UpdateImageInPlace(ImgWarpedPreviewTab4, ref _bmpAnnotatedWarped, annotatedWarp);
+                        UpdateImageInPlace(ImgPreprocessedPreviewTab4, ref _bmpAnnotatedBinary, annotatedBinary);
                     }
 
                     // Show OCR values on the big readouts
