@@ -371,7 +371,7 @@ namespace AlreDex.Desktop
             PopulateInlineFormats();
 
             // Refresh grid visual Name column
-            ((System.Windows.Data.CollectionView)GridOcrFields.Items).Refresh();
+            GridOcrFields.Items.Refresh();
             // Pushes the selected field back into the inline editor so its format choice points
             // into the rebuilt list.
             SyncSelectedFieldToInlineEditor();
