@@ -60,7 +60,7 @@ namespace AlreDex.Desktop
             // database path instead. With no selection (-1) or a null combo box, the general host
             // or URL caption is used. This depends on item order in the combo box, so inserting an
             // output type before Firebase changes which entry gets the path label.
-            LblOutputHostOrUrl.Text = CmbOutputType?.SelectedIndex == 14 ? I18nService.T("output.firebase_path_label") : I18nService.T("output.host_or_url_label");
+            LblOutputHostOrUrl.Text = CmbOutputType?.SelectedIndex == (int)ScoreboardOutputType.FirebaseRealtimeDb ? I18nService.T("output.firebase_path_label") : I18nService.T("output.host_or_url_label");
             if (LblFirebaseSubPath != null)
                 LblFirebaseSubPath.Text = I18nService.T("output.firebase_subpath_label");
             LblVmixInputNum.Text = I18nService.T("output.vmix_input_label");
