@@ -15,11 +15,10 @@ using Microsoft.Win32;
 using OpenCvSharp.WpfExtensions;
 using AlreDex.Desktop.Services;
 using static AlreDex.Desktop.Services.I18nService;
-using CoreWindow = System.Windows.Window;
 
 namespace AlreDex.Desktop;
 
-public partial class SetupWizardWindow : CoreWindow
+public partial class SetupWizardWindow : Window
 {
     private const int LastStep = 5;
     private const int NoDataHintAfterSeconds = 8;
