@@ -551,7 +551,7 @@ public partial class SetupWizardWindow : Window
                         // Picking a found source skips the Continue button and goes straight to
                         // the live step.
                         _selection.CameraSource = source;
-                        ShowStep(5);
+                        ShowStep(LastStep);
                     });
                 }
                 // An empty scan shows an amber note instead of tiles.
@@ -587,7 +587,7 @@ public partial class SetupWizardWindow : Window
             AddTile(WizardArt.PortBadge(port), port, isNew ? T("wizard.serial_new_port") : "", () =>
             {
                 _selection.ComPort = port;
-                ShowStep(5);
+                ShowStep(LastStep);
             }, badge: isNew ? T("wizard.badge_new") : null, badgeBrush: "AccentEmeraldBrush", highlighted: isNew);
         }
         // Ends the tile grid so the note and the rescan button follow it.
@@ -964,7 +964,7 @@ public partial class SetupWizardWindow : Window
         // stays.
         if (_step == 4)
         {
-            if (TryReadConnectInputs()) ShowStep(5);
+            if (TryReadConnectInputs()) ShowStep(LastStep);
             return;
         }
         // Step 5: tell the main window which tab to open, then close.
