@@ -34,10 +34,10 @@ public partial class App
     protected override void OnStartup(StartupEventArgs e)
     {
         // A snapshot session skips the single-copy guard.
-        bool relaunch = Environment.GetEnvironmentVariable("DRATEBEX_SNAPSHOT_SESSION") != null;
+        bool snapshotSession = Environment.GetEnvironmentVariable("DRATEBEX_SNAPSHOT_SESSION") != null;
         // A snapshot session never creates the mutex, so it neither blocks nor is blocked by a
         // normal copy.
-        if (!relaunch && !TryBecomeOnlyCopy())
+        if (!snapshotSession && !TryBecomeOnlyCopy())
         {
             AppLog.Info("Another copy is already running; bringing it to the front");
             ActivateRunningCopy();
