@@ -422,14 +422,14 @@ namespace AlreDex.Desktop
         // ---------------------------------------------------------------
         // Which way the data travelled. The arrow is the whole message.
         // ---------------------------------------------------------------
-        public static FrameworkElement Direction(string fromLabel, string toLabel, bool toThisComputer, bool broadcast)
+        public static FrameworkElement Direction(string consoleLabel, string computerLabel, bool toThisComputer, bool broadcast)
         {
             // The arrow points right, toward the highlighted box, when data comes to this
             // computer; otherwise it points left.
             string head = toThisComputer ? "M62,31 L108,31 M100,23 L108,31 L100,39" : "M108,31 L62,31 M70,23 L62,31 L70,39";
             return Canvas(170, 72, 72,
-                Box(2, 8, 56, 44, 6, Panel, Muted), Label(2, 21, 56, fromLabel, 11, Muted),
-                Box(112, 8, 56, 44, 6, Panel, Accent, 2.5), Label(112, 21, 56, toLabel, 11, Accent),
+                Box(2, 8, 56, 44, 6, Panel, Muted), Label(2, 21, 56, consoleLabel, 11, Muted),
+                Box(112, 8, 56, 44, 6, Panel, Accent, 2.5), Label(112, 21, 56, computerLabel, 11, Accent),
                 broadcast
                     ? Line("M68,31 l5,-6 l5,12 l5,-12 l5,12 l5,-12 l5,6 M100,23 L108,31 L100,39", Green)
                     : Line(head, Green));
