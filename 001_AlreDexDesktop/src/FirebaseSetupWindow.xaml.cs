@@ -10,15 +10,15 @@ using Microsoft.Win32;
 namespace AlreDex.Desktop
 {
     /// <summary>
-    /// Firebase canlı yayın kurulum penceresi: service-account JSON ile
-    /// bağlantı, kural denetimi, hedef yol ve bağlantı kodu yönetimi.
+    /// Firebase live broadcast setup window: connecting with a service-account JSON,
+    /// the rules check, and managing the target path and the connection code.
     /// </summary>
     public partial class FirebaseSetupWindow : Window
     {
         private const string ConsoleUrl = "https://console.firebase.google.com/";
 
         private readonly FirebaseLiveService _service;
-        // Hedef yol kaydedildiğinde yeni yol ile çağrılır.
+        // Called with the new path when the target path is saved.
         private readonly Action<string>? _onPathSaved;
 
         public FirebaseSetupWindow(FirebaseLiveService service, Action<string>? onPathSaved = null)
@@ -28,7 +28,7 @@ namespace AlreDex.Desktop
             _onPathSaved = onPathSaved;
             Title = I18nService.T("firebase.title");
 
-            // Çeviriler
+            // Translations
             TxtTitle.Text = I18nService.T("firebase.title");
             TxtIntro.Text = I18nService.T("firebase.intro");
             TxtStepsTitle.Text = I18nService.T("firebase.steps_title");
@@ -98,7 +98,7 @@ namespace AlreDex.Desktop
 
             TxtProject.Text = I18nService.T("firebase.project_prefix") + " " + _service.ProjectId;
             TxtLiveStatus.Text = StatusText(_service);
-            // Kullanıcı yazarken alanların üzerine yazılmaz
+            // The fields are not overwritten while the user is typing
             if (!TxtPath.IsKeyboardFocusWithin && !TxtSubPath.IsKeyboardFocusWithin)
             {
                 FirebaseLiveService.SplitPathAndSubBranch(_service.TargetPath, out var path, out var subPath,
@@ -164,7 +164,7 @@ namespace AlreDex.Desktop
             });
         }
 
-        // Service-account JSON seçilip okununca bağlantı denenir.
+        // Once a service-account JSON has been chosen and read, a connection is attempted.
         private async void BtnChooseJson_Click(object sender, RoutedEventArgs e)
         {
             var dialog = new OpenFileDialog
