@@ -12,8 +12,8 @@ namespace AlreDex.Desktop.Services
     public readonly record struct LiveClockSnapshot(LiveClockState State, long Ms, int Direction);
 
     /// <summary>
-    /// Yayındaki kronometreyi okumalardan izler. Okumalar arasında değer, bilinen sayım yönünde çapadan
-    /// tahmin edilir; kaynak uzun süre sessiz kalırsa durum SourceLost olur.
+    /// Follows the on-air clock from its readings. Between readings the value is predicted from the
+    /// anchor in the known count direction; if the source stays silent for long the state becomes SourceLost.
     /// </summary>
     public sealed class LiveClockTracker
     {
@@ -35,7 +35,7 @@ namespace AlreDex.Desktop.Services
         private long _pendingReading = -1;
         private System.Nullable<bool> _lastExplicit;
 
-        // Çapa (anchor): Tahmin = anchorMs + direction * (now - anchorAt).
+        // Anchor: prediction = anchorMs + direction * (now - anchorAt).
         private LiveClockState _state;
         private long _anchorMs;
         private long _anchorAt;
@@ -44,10 +44,10 @@ namespace AlreDex.Desktop.Services
         private int _oppositeTicks;
         private int _pendingCount;
 
-        // Bayraksız kaynakta okuma değişmezse kronometrenin durduğuna karar vermeden önceki en kısa bekleme.
+        // On a source without a running flag, the shortest wait with an unchanged reading before the clock is judged stopped.
         private const long SmallestStopWaitMs = 250;
-        // Çalışırken bu süre (veya üç kare aralığı) boyunca okuma gelmezse kaynak kayıp sayılır;
-        // dururken 10 sn beklenir.
+        // While running, the source counts as lost when no reading arrives for this long (or three frame intervals);
+        // while stopped, 10 s are waited.
         private const long LostWhileRunningMs = 3000;
         private const long LostWhileStoppedMs = 10000;
         private readonly bool _watchSource;
@@ -58,8 +58,8 @@ namespace AlreDex.Desktop.Services
         }
 
         /// <summary>
-        /// Yeni bir kronometre okuması. Ayrıştırılamayan metin yok sayılır; büyük sıçramalar
-        /// <see cref="ConfirmReadings"/> kez onaylanmadan uygulanmaz.
+        /// A new clock reading. Text that cannot be parsed is ignored; large jumps are not applied until
+        /// confirmed <see cref="ConfirmReadings"/> times.
         /// </summary>
         public void Observe(string text, System.Nullable<bool> explicitRunning, long now)
         {
@@ -96,7 +96,7 @@ namespace AlreDex.Desktop.Services
                 // is a tick and anything larger must pass ConfirmJump.
                 bool isTick = delta != 0 && Math.Abs(delta) <= 1100 + _frameInterval;
 
-                // Büyük sıçrama (ör. 10.459→10.300): sahte olabilir; birkaç kez onay olmadan uygulanmaz.
+                // Large jump (e.g. 10.459→10.300): it may be false; it is not applied without several confirmations.
                 if (delta != 0 && !isTick && !ConfirmJump(reading))
                 {
                     // The rejected reading still counts as activity, so a source that keeps
@@ -119,13 +119,13 @@ namespace AlreDex.Desktop.Services
                 }
 
                 if (delta == 0)
-                    // Aynı okuma; zamanı sıfırlamadan yalnızca açık bayrağı izle.
+                    // Same reading; only follow the explicit flag, without resetting the time.
                     FollowExplicitFlag(reading, explicitRunning, now);
                 else if (isTick)
                     ApplyTick(reading, resolution, explicitRunning, now);
                 else
                 {
-                    // Büyük sıçrama onaylandı: o anki bayrağa göre doğrudan çapala.
+                    // Large jump confirmed: anchor directly according to the current flag.
                     bool runBig = explicitRunning == true && reading > 0;
                     SetAnchor(reading, now,
                         runBig ? LiveClockState.Running : LiveClockState.Stopped);
@@ -138,13 +138,13 @@ namespace AlreDex.Desktop.Services
                     _resolution = resolution;
                 }
 
-                // Geri sayım 0'a ulaşınca durur.
+                // A countdown stops when it reaches 0.
                 if (reading == 0 && _direction < 0
                     && (_state == LiveClockState.Running))
                     SetAnchor(0, now, LiveClockState.Stopped);
             }
         }
-        /// <summary>Hiç sayı okunmasa da periyodik çağrılır: tazeliği bağımsız izler.</summary>
+        /// <summary>Called periodically even when no number is read: follows freshness on its own.</summary>
         public void Tick(long now)
         {
             lock (_lock)
@@ -155,7 +155,7 @@ namespace AlreDex.Desktop.Services
                 // nothing until then.
                 if (_state == LiveClockState.SourceLost) return;
 
-                // Kaynak tazeliği: belirlenen süreyi geçen sessizlikte kaynak kayıp sayılır.
+                // Source freshness: after a silence longer than the set time the source counts as lost.
                 if (_watchSource)
                 {
                     // The running limit grows with slow sources: at a 1500 ms frame interval it
@@ -177,8 +177,8 @@ namespace AlreDex.Desktop.Services
 
                 if (_state == LiveClockState.Running && _lastExplicit == null)
                 {
-                    // Bayraksız kaynaklarda: okuma çözünürlük + bekleme süresi boyunca değişmezse
-                    // kronometre son okunan değerde durmuş kabul edilir.
+                    // On sources without a flag: if the reading does not change for the resolution plus the
+                    // wait, the clock is taken as stopped at the last value read.
                     long wait = _resolution + Math.Max(SmallestStopWaitMs, _frameInterval * 2);
                     if (now - _lastChangeAt > wait)
                         SetAnchor(_lastReading, now, LiveClockState.Stopped);
@@ -208,8 +208,8 @@ namespace AlreDex.Desktop.Services
             return _pendingCount >= ConfirmReadings;
         }
 
-        /// <summary>Okuma değişmeden açık çalışıyor/duruyor bayrağı değiştiyse çapayı yeni duruma getirir:
-        /// başlarken mevcut çapadan devam eder, dururken tahmini okunan değerin çözünürlük aralığına sıkıştırır.</summary>
+        /// <summary>If the explicit running/stopped flag changed while the reading did not, brings the anchor to the new state:
+        /// starting continues from the current anchor, stopping clamps the prediction into the resolution span of the value read.</summary>
         private void FollowExplicitFlag(long reading, bool? explicitRunning, long now)
         {
             if (explicitRunning == null) return;
@@ -253,7 +253,7 @@ namespace AlreDex.Desktop.Services
             }
             if (_state != LiveClockState.Running) { SetAnchor(reading, now, LiveClockState.Running); return; }
 
-            // Çalışırken tahmin okunan değerden toleranstan fazla saparsa çapayı okumaya çek.
+            // While running, if the prediction strays from the value read by more than the tolerance, pull the anchor to the reading.
             long tolerance = Math.Max(resolution < 1000 ? 200 : 400, _frameInterval * 3 / 2);
             if (Math.Abs(Predict(now) - reading) > tolerance)
                 SetAnchor(reading, now, LiveClockState.Running);
@@ -285,7 +285,7 @@ namespace AlreDex.Desktop.Services
             Version++;
         }
 
-        // SS, SS.d, DD:SS ve SA:DD:SS biçimleri; ondalık kısmın uzunluğu çözünürlüğü belirler.
+        // SS, SS.d, MM:SS and HH:MM:SS forms; the length of the decimal part sets the resolution.
         public static bool TryParseClock(string text, out long ms, out long resolution)
         {
             ms = 0; resolution = 1000;
@@ -363,7 +363,7 @@ namespace AlreDex.Desktop.Services
             set { _sourceDisplay = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SourceDisplay))); }
         }
 
-        // vMix SetText alan adı; baştaki ve sondaki boşluklar kırpılır.
+        // vMix SetText field name; leading and trailing spaces are trimmed.
         public string TargetFieldName
         {
             get => _targetFieldName;
@@ -376,7 +376,7 @@ namespace AlreDex.Desktop.Services
             }
         }
 
-        // Canlı önizleme: bu alana eşlenecek güncel değer.
+        // Live preview: the current value to be mapped to this field.
         public string CurrentValue
         {
             get => _currentValue;
@@ -415,13 +415,13 @@ namespace AlreDex.Desktop.Services
 
         public string LastStatus { get; set; } = "Ready";
 
-        // Ardışık gönderim hatası sayısı.
+        // Number of consecutive send failures.
         internal int ConsecutiveFailures { get; set; }
 
         public bool HasDeliveryError => ConsecutiveFailures > 0;
 
-        /// <summary>Son gönderim imzasını, gönderilen alan değerlerini, hata sayacını ve yeniden deneme
-        /// zamanını sıfırlar.</summary>
+        /// <summary>Resets the last send signature, the sent field values, the failure counter and the retry
+        /// time.</summary>
         public void ResetDeliveryState()
         {
             // Clearing the signature and sent values forces the next send to carry every field
@@ -439,10 +439,10 @@ namespace AlreDex.Desktop.Services
         internal string LastSentSignature { get; set; } = "";
         internal Dictionary<string, string> LastSentFieldValues { get; } = new(StringComparer.OrdinalIgnoreCase);
 
-        // Bu kanalın yeniden deneme zamanı
+        // This channel's retry time
         internal DateTime NextAttemptUtc { get; set; } = DateTime.MinValue;
 
-        // Kanalın tek satırlık durum özeti
+        // The channel's one-line status summary
         public string DisplaySummary
         {
             get
