@@ -467,9 +467,9 @@ namespace AlreDex.Desktop.Services
                 // Normal sends run fire-and-forget, and only forced sends are awaited, so without
                 // forceSend this method returns before any output finishes and its true result
                 // means only that the throttle passed.
-                var sendLambda = SendToChannelAsync(ch, fieldsCopy, frameSig, forceSend || (ch.SendOncePerSecond && secondElapsed));
+                var sendTask = SendToChannelAsync(ch, fieldsCopy, frameSig, forceSend || (ch.SendOncePerSecond && secondElapsed));
                 if (forceSend)
-                    dispatchTasks.Add(sendLambda);
+                    dispatchTasks.Add(sendTask);
             }
 
             if (dispatchTasks.Count > 0)
