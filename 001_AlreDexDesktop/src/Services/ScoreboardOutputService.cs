@@ -738,12 +738,12 @@ namespace AlreDex.Desktop.Services
                 // A missing or non-numeric shot clock becomes -1, which is then passed as null to
                 // the frame builder; other counts default to 0 and period to 1.
                 int shotClock = int.TryParse(rawFields.GetValueOrDefault("ShotClock", ""), out int shotVal) ? shotVal : -1;
-                int hs = int.TryParse(rawFields.GetValueOrDefault("HomeScore", "0"), out int homeScoreVal) ? homeScoreVal : 0;
-                int ascs = int.TryParse(rawFields.GetValueOrDefault("AwayScore", "0"), out int awayScoreVal) ? awayScoreVal : 0;
-                int hf = int.TryParse(rawFields.GetValueOrDefault("HomeFouls", "0"), out int homeFoulsVal) ? homeFoulsVal : 0;
-                int af = int.TryParse(rawFields.GetValueOrDefault("AwayFouls", "0"), out int awayFoulsVal) ? awayFoulsVal : 0;
-                int ht = int.TryParse(rawFields.GetValueOrDefault("HomeTimeouts", "0"), out int homeTimeoutsVal) ? homeTimeoutsVal : 0;
-                int at = int.TryParse(rawFields.GetValueOrDefault("AwayTimeouts", "0"), out int awayTimeoutsVal) ? awayTimeoutsVal : 0;
+                int homeScore = int.TryParse(rawFields.GetValueOrDefault("HomeScore", "0"), out int homeScoreVal) ? homeScoreVal : 0;
+                int awayScore = int.TryParse(rawFields.GetValueOrDefault("AwayScore", "0"), out int awayScoreVal) ? awayScoreVal : 0;
+                int homeFouls = int.TryParse(rawFields.GetValueOrDefault("HomeFouls", "0"), out int homeFoulsVal) ? homeFoulsVal : 0;
+                int awayFouls = int.TryParse(rawFields.GetValueOrDefault("AwayFouls", "0"), out int awayFoulsVal) ? awayFoulsVal : 0;
+                int homeTimeouts = int.TryParse(rawFields.GetValueOrDefault("HomeTimeouts", "0"), out int homeTimeoutsVal) ? homeTimeoutsVal : 0;
+                int awayTimeouts = int.TryParse(rawFields.GetValueOrDefault("AwayTimeouts", "0"), out int awayTimeoutsVal) ? awayTimeoutsVal : 0;
                 // Only the digits of Period are kept, so "Q3" gives 3; a value with no digits
                 // falls back to 1.
                 int period = int.TryParse(new string(rawFields.GetValueOrDefault("Period", "1").Where(char.IsDigit).ToArray()), out int periodVal) ? periodVal : 1;
@@ -760,12 +760,12 @@ namespace AlreDex.Desktop.Services
                 }
                 // A '.' in the time selects the ":I" frame type and scales the second part by 10,
                 // so "5.3" is sent with 30 in the seconds slot.
-                string stype = rawTime.Contains('.') ? ":I" : ":H";
-                if (stype == ":I") sec *= 10;
+                string timerMode = rawTime.Contains('.') ? ":I" : ":H";
+                if (timerMode == ":I") sec *= 10;
 
                 bool horn = rawFields.GetValueOrDefault("Horn", "0") == "1";
                 
-                string ascii = ScoreboardProtocolService.BuildAscii26Frame(stype, horn, min, sec, hs, hf, ht, ascs, af, at, period, shotClock < 0 ? null : shotClock);
+                string ascii = ScoreboardProtocolService.BuildAscii26Frame(timerMode, horn, min, sec, homeScore, homeFouls, homeTimeouts, awayScore, awayFouls, awayTimeouts, period, shotClock < 0 ? null : shotClock);
                 using var udp = new UdpClient();
                 byte[] bytes = Encoding.ASCII.GetBytes(ascii + "\r\n");
                 await udp.SendAsync(bytes, bytes.Length, host, port).ConfigureAwait(false);
