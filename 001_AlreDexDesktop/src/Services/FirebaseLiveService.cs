@@ -1163,9 +1163,9 @@ public sealed partial class FirebaseLiveService : IDisposable
             long tenths = ms / 100;
             return $"{tenths / 10:D2}.{tenths % 10}";
         }
-        // A countdown rounds up so the board never shows zero while time remains: 59 001 ms shows
-        // "00:59" counting down but 59 001 ms counting up floors to "00:59" too, while 59 999 ms
-        // shows "01:00" down and "00:59" up.
+        // A countdown rounds up so the board never shows zero while time remains: 60 001 ms shows
+        // "01:01" counting down but 60 001 ms counting up floors to "01:00", while 60 000 ms
+        // shows "01:00" both ways.
         int seconds = snapshot.Direction < 0 ? (int)Math.Ceiling(ms / 1000.0) : (int)(ms / 1000);
         return $"{seconds / 60:D2}:{seconds % 60:D2}";
     }
