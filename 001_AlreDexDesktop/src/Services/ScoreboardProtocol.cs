@@ -21,9 +21,9 @@ namespace AlreDex.Desktop.Services
     {
         public string FieldKey { get; set; } = "";
 
-        public int StartOffset { get; set; } // Başlangıç Byte'ı
+        public int StartOffset { get; set; } // Start byte
 
-        public int Length { get; set; } = 2; // Ekstra: Kaç byte okunacak (örn: skor için 2)
+        public int Length { get; set; } = 2; // Extra: how many bytes are read (e.g. 2 for a score)
         public CustomFieldExtractMode Mode { get; set; }
 
         /// <summary>

@@ -221,7 +221,7 @@ namespace AlreDex.Desktop.Services
             StopTransportListener();
         }
 
-        /// <summary>TCP Server 多客户端循环体。</summary>
+        /// <summary>TCP server multi-client loop body.</summary>
         private async Task AcceptTcpClientsLoopAsync(TcpListener listener, CancellationToken ct)
         {
             while (!ct.IsCancellationRequested)
@@ -240,7 +240,7 @@ namespace AlreDex.Desktop.Services
                     continue;
                 }
 
-                // 接管新客户端：先原子替换 _activeTcpClient 再 Dispose 旧连接，最后起读取管线。
+                // Take over the new client: first atomically swap _activeTcpClient, then dispose the old connection, finally start the read pipeline.
                 try
                 {
                     // The exchange makes the new client visible before the old one is disposed, so
