@@ -33,11 +33,11 @@ public partial class ScoreboardProtocolService : IDisposable
             {
                 // A buffer over 64 bytes with no CR cannot hold a frame, so drop the leading 0xF8
                 // and search again for the next one.
-                if (_binaryBuffer.Count > 64) { _binaryBuffer.RemoveAt(0); continue; }
+                if (_binaryBuffer.Count > MaxStramatelFrameLength) { _binaryBuffer.RemoveAt(0); continue; }
                 return;
             }
             var length = cr + 1;
-            if (length > 64) { _binaryBuffer.RemoveAt(0); continue; }
+            if (length > MaxStramatelFrameLength) { _binaryBuffer.RemoveAt(0); continue; }
             var f = _binaryBuffer.Take(length).ToArray(); _binaryBuffer.RemoveRange(0, length);
             // Frames of any length other than 54 are consumed but ignored.
             if (length == StramatelFrameLength) ParseStramatel54Frame(f);
@@ -108,7 +108,7 @@ public partial class ScoreboardProtocolService : IDisposable
         var etx = -1;
         // ETX must appear within 96 bytes of the start, which bounds how long a corrupt frame can
         // stall the search.
-        for (int i = start + 4; i < b.Count && i < start + 96; i++) {
+        for (int i = start + 4; i < b.Count && i < start + MaxBodetFrameLength; i++) {
             if (b[i] == 0x03) {
                 etx = i;
                 break;
@@ -194,7 +194,7 @@ public partial class ScoreboardProtocolService : IDisposable
             // Drop the leading SOH only when no frame can form here: 96 bytes without a frame, a
             // wrong STX at offset 2, or an ETX already followed by a byte yet failing validation.
             // Otherwise wait for more data.
-            if (!(_binaryBuffer.Count >= 96 || (_binaryBuffer.Count >= 3 && _binaryBuffer[2] != 0x02)) && !HasCompleteEtx()) return;
+            if (!(_binaryBuffer.Count >= MaxBodetFrameLength || (_binaryBuffer.Count >= 3 && _binaryBuffer[2] != 0x02)) && !HasCompleteEtx()) return;
             _binaryBuffer.RemoveAt(0);
         }
     }
@@ -276,7 +276,7 @@ public partial class ScoreboardProtocolService : IDisposable
         var positionEot = -1;
         // The packet must close with 0x17 within 512 bytes; only the first SOH, STX and 0x04
         // before it count.
-        for (int i = start + 1; i < b.Count && i < start + 512; i++) {
+        for (int i = start + 1; i < b.Count && i < start + MaxDaktronicsPacketLength; i++) {
             var value = b[i];
             if (value == 0x17) {
                 eot = i;
@@ -408,7 +408,7 @@ public partial class ScoreboardProtocolService : IDisposable
             }
             // The leading 0x16 is discarded only when an end byte is already buffered, or when 512
             // bytes hold no valid packet. Otherwise the partial packet waits.
-            if (_binaryBuffer.IndexOf((byte)0x17) >= 0 || _binaryBuffer.Count >= 512) _binaryBuffer.RemoveAt(0);
+            if (_binaryBuffer.IndexOf((byte)0x17) >= 0 || _binaryBuffer.Count >= MaxDaktronicsPacketLength) _binaryBuffer.RemoveAt(0);
             else return;
         }
     }
@@ -501,7 +501,7 @@ public partial class ScoreboardProtocolService : IDisposable
             var etx = _binaryBuffer.IndexOf((byte)3);
             // Without ETX plus a following checksum byte, wait unless more than 96 bytes are
             // buffered; then drop the STX and search again.
-            if (etx < 0 || etx + 1 >= _binaryBuffer.Count) { if (_binaryBuffer.Count > 96) { _binaryBuffer.RemoveAt(0); continue; } return; }
+            if (etx < 0 || etx + 1 >= _binaryBuffer.Count) { if (_binaryBuffer.Count > MaxSwissFrameLength) { _binaryBuffer.RemoveAt(0); continue; } return; }
             var length = etx + 2;
             var f = _binaryBuffer.Take(length).ToArray(); _binaryBuffer.RemoveRange(0, length);
             // Only 27-byte spans are parsed; other STX...ETX spans are discarded.
@@ -553,7 +553,7 @@ public partial class ScoreboardProtocolService : IDisposable
             }
             // Keep probing until the buffer reaches AutoDetectMaxProbeBytes or 4 seconds pass;
             // then lock into custom rules for the rest of the session.
-            if (_binaryBuffer.Count < AutoDetectMaxProbeBytes && Environment.TickCount64 - _autoProbeStartTick < 4000) return;
+            if (_binaryBuffer.Count < AutoDetectMaxProbeBytes && Environment.TickCount64 - _autoProbeStartTick < AutoDetectMaxProbeMs) return;
             _autoProbeFinished = true;
             DetectedSubProtocolName = CustomRules.Count > 0 ? $"Custom ({CustomRules.Count} Rules)" : "";
             AppLog.Info("No known protocol recognized; using custom rules");
