@@ -57,7 +57,7 @@ public partial class ScoreboardProtocolService : IDisposable
         f[14] = (byte)('0' + Math.Clamp(period, 1, 9));
         f[17] = (byte)('0' + Math.Clamp(homeTo, 0, 9)); f[18] = (byte)('0' + Math.Clamp(awayTo, 0, 9));
         // Layouts 54 and 57 carry set scores at offsets 4-9 instead of the clock and points.
-        if (f[1] is (byte)54 or (byte)57) {
+        if (f[1] is 54 or 57) {
             WriteFixedAscii(f, 4, 2, Math.Clamp(homeScore, 0, 99).ToString().PadLeft(2, ' '));
             WriteFixedAscii(f, 6, 2, Math.Clamp(awayScore, 0, 99).ToString().PadLeft(2, ' '));
             f[8] = (byte)('0' + Math.Clamp(homeFouls, 0, 9)); f[9] = (byte)('0' + Math.Clamp(awayFouls, 0, 9));

@@ -273,9 +273,8 @@ namespace AlreDex.Desktop.Services
                 // connects to this PC's port, not the other way around.
                 if (TransportType == ProtocolTransportType.TcpServer)
                 {
-                    var waiting = I18nService.T("protocol.status_tcp_listening",
+                    return I18nService.T("protocol.status_tcp_listening",
                         new Dictionary<string, string> { ["port"] = NetworkPort.ToString() });
-                    return waiting;
                 }
                 return string.IsNullOrEmpty(_linkDetail)
                     ? I18nService.T("protocol.status_connecting")
