@@ -190,8 +190,6 @@ namespace AlreDex.Desktop.Services
             // CustomAutoProtocol shows up here only when the locked mode is still the auto mode
             // itself. In that case the custom rules' ClockState field is used.
             if (mode == ScoreboardDataSourceMode.CameraOcr
-                || mode == ScoreboardDataSourceMode.CameraOcr
-                || mode == ScoreboardDataSourceMode.CameraOcr
                 || mode == ScoreboardDataSourceMode.CustomAutoProtocol)
             {
                 if (!fields.TryGetValue("ClockState", out var clock)) return null;
