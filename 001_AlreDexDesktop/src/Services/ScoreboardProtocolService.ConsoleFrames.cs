@@ -270,28 +270,28 @@ public partial class ScoreboardProtocolService : IDisposable
     {
         length = 0; position = 0; text = "";
         if (start >= b.Count || b[start] != 0x16) return false;
-        var eot = -1;
+        var etb = -1;
+        var soh = -1;
         var stx = -1;
-        var etx = -1;
         var positionEot = -1;
         // The packet must close with 0x17 within 512 bytes; only the first SOH, STX and 0x04
         // before it count.
         for (int i = start + 1; i < b.Count && i < start + MaxDaktronicsPacketLength; i++) {
             var value = b[i];
             if (value == 0x17) {
-                eot = i;
+                etb = i;
                 break;
             }
-            if (value == 0x01 && stx < 0) stx = i;
-            else if (value == 0x02 && etx < 0) etx = i;
+            if (value == 0x01 && soh < 0) soh = i;
+            else if (value == 0x02 && stx < 0) stx = i;
             else if (value == 0x04 && positionEot < 0) positionEot = i;
         }
-        if (eot < 0 || stx < 0 || positionEot < 0 || positionEot <= stx) return false;
+        if (etb < 0 || soh < 0 || positionEot < 0 || positionEot <= soh) return false;
         // The payload ends at the first 0x02 only when it lies between SOH and the 0x04; otherwise
         // the header runs up to 0x04 and the packet carries no text.
-        var payloadEnd = etx > stx && etx < positionEot ? etx : positionEot;
+        var payloadEnd = stx > soh && stx < positionEot ? stx : positionEot;
         var positionField = new StringBuilder();
-        for (int i = stx + 1; i < payloadEnd; i++) {
+        for (int i = soh + 1; i < payloadEnd; i++) {
             if (b[i] == 4) break;
             positionField.Append((char)b[i]);
         }
@@ -303,20 +303,20 @@ public partial class ScoreboardProtocolService : IDisposable
         var checksum = 0;
         // The checksum is a byte sum from SOH through 0x04. Both the sum with and the sum without
         // the leading 0x16 are accepted as two hex digits.
-        for (int i = stx; i <= positionEot; i++) checksum = (checksum + b[i]) & 0xFF;
+        for (int i = soh; i <= positionEot; i++) checksum = (checksum + b[i]) & 0xFF;
         var expected = (checksum + b[start]) & 0xFF;
         var actualText = new StringBuilder();
-        for (int i = positionEot + 1; i < eot; i++)
+        for (int i = positionEot + 1; i < etb; i++)
             actualText.Append((char)b[i]);
         var actual = actualText.ToString();
         if (actual != checksum.ToString("X2") && actual != expected.ToString("X2")) return false;
-        if (etx > stx && etx < positionEot) {
-            var payload = new char[positionEot - etx - 1];
+        if (stx > soh && stx < positionEot) {
+            var payload = new char[positionEot - stx - 1];
             for (int i = 0; i < payload.Length; i++)
-                payload[i] = (char)b[etx + 1 + i];
+                payload[i] = (char)b[stx + 1 + i];
             text = new string(payload);
         }
-        length = eot - start + 1;
+        length = etb - start + 1;
         return true;
     }
 
