@@ -205,12 +205,12 @@ namespace AlreDex.Desktop.Services
             {
                 foreach (var prop in mapsProp.EnumerateObject())
                 {
-                    var up = ActiveFields.FirstOrDefault(x => string.Equals(x.Key, prop.Name, StringComparison.OrdinalIgnoreCase));
-                    if (up != null)
+                    var field = ActiveFields.FirstOrDefault(x => string.Equals(x.Key, prop.Name, StringComparison.OrdinalIgnoreCase));
+                    if (field != null)
                     {
                         // GetString throws if a mapping value is not a string or null.
                         var val = prop.Value.GetString();
-                        if (!string.IsNullOrWhiteSpace(val)) up.VmixFieldName = val;
+                        if (!string.IsNullOrWhiteSpace(val)) field.VmixFieldName = val;
                     }
                 }
             }

@@ -181,9 +181,9 @@ public partial class ScoreboardProtocolService : IDisposable
         }
         while (true)
         {
-            var e = _binaryBuffer.IndexOf((byte)0x01);
-            if (e < 0) { _binaryBuffer.Clear(); return; }
-            if (e > 0) _binaryBuffer.RemoveRange(0, e);
+            var start = _binaryBuffer.IndexOf((byte)0x01);
+            if (start < 0) { _binaryBuffer.Clear(); return; }
+            if (start > 0) _binaryBuffer.RemoveRange(0, start);
             if (TryReadBodetFrame(_binaryBuffer, 0, out var length, out var message))
             {
                 var frame = _binaryBuffer.Take(length).ToArray();
@@ -519,7 +519,7 @@ public partial class ScoreboardProtocolService : IDisposable
         // Byte 19 is '1', which the parser reads as the clock running.
         f[17] = (byte)('0' + Math.Clamp(period, 1, 9)); f[18] = (byte)'0'; f[19] = (byte)'1'; f[20] = (byte)'0';
         WriteFixedAscii(f, 23, 2, Math.Clamp(shotClock, 0, 99).ToString().PadLeft(2, ' ')); f[25] = 3;
-        var x = 0; for (var i = 0; i <= 25; i++) x ^= f[i]; f[26] = (byte)x;
+        var checksum = 0; for (var i = 0; i <= 25; i++) checksum ^= f[i]; f[26] = (byte)checksum;
         return f;
     }
 
