@@ -346,32 +346,32 @@ public class DratebexVisionEngine
             // Config
             if (root.TryGetProperty("ocr_config", out var cfg) && cfg.ValueKind == JsonValueKind.Object)
             {
-                if (cfg.TryGetProperty("UseMaxGrayscale", out var prop11)) Config.UseMaxGrayscale = prop11.GetBoolean();
-                if (cfg.TryGetProperty("InvertColors", out var prop12)) Config.InvertColors = prop12.GetBoolean();
-                if (cfg.TryGetProperty("FieldAutoInvert", out var prop13)) Config.FieldAutoInvert = prop13.GetBoolean();
+                if (cfg.TryGetProperty("UseMaxGrayscale", out var useMaxGrayscale)) Config.UseMaxGrayscale = useMaxGrayscale.GetBoolean();
+                if (cfg.TryGetProperty("InvertColors", out var invertColors)) Config.InvertColors = invertColors.GetBoolean();
+                if (cfg.TryGetProperty("FieldAutoInvert", out var fieldAutoInvert)) Config.FieldAutoInvert = fieldAutoInvert.GetBoolean();
                 // AutoThreshold is only read when it is a real boolean; other settings throw on a
                 // wrong type and so fail the whole import.
-                if (cfg.TryGetProperty("AutoThreshold", out var prop14) &&
-                    (prop14.ValueKind == JsonValueKind.True || prop14.ValueKind == JsonValueKind.False))
-                    Config.AutoThreshold = prop14.GetBoolean();
-                if (cfg.TryGetProperty("BlackLevel", out var prop15)) Config.BlackLevel = prop15.GetInt32();
-                if (cfg.TryGetProperty("WhiteLevel", out var prop16)) Config.WhiteLevel = prop16.GetInt32();
-                if (cfg.TryGetProperty("PixelConnectivity", out var prop17)) Config.PixelConnectivity = prop17.GetInt32();
-                if (cfg.TryGetProperty("ErodeLevel", out var prop18)) Config.ErodeLevel = prop18.GetInt32();
-                if (cfg.TryGetProperty("DilateLevel", out var prop19)) Config.DilateLevel = prop19.GetInt32();
-                if (cfg.TryGetProperty("ItalicCorrection", out var prop20)) Config.ItalicCorrection = prop20.GetInt32();
-                if (cfg.TryGetProperty("NormDigitWidth", out var prop21)) Config.NormDigitWidth = prop21.GetInt32();
-                if (cfg.TryGetProperty("NormDigitHeight", out var prop22)) Config.NormDigitHeight = prop22.GetInt32();
-                if (cfg.TryGetProperty("BinaryThresholdFloor", out var prop23)) Config.BinaryThresholdFloor = prop23.GetInt32();
-                if (cfg.TryGetProperty("AutoThresholdStrength", out var prop24)) Config.AutoThresholdStrength = prop24.GetDouble();
-                if (cfg.TryGetProperty("AutoThresholdMinContrast", out var prop25)) Config.AutoThresholdMinContrast = prop25.GetInt32();
-                if (cfg.TryGetProperty("StabilizeOutput", out var prop26)) Config.StabilizeOutput = prop26.GetBoolean();
-                if (cfg.TryGetProperty("ClockStepHoldMs", out var prop27)) Config.ClockStepHoldMs = prop27.GetInt32();
-                if (cfg.TryGetProperty("ValueChangeHoldMs", out var prop28)) Config.ValueChangeHoldMs = prop28.GetInt32();
-                if (cfg.TryGetProperty("BlankHoldMs", out var prop29)) Config.BlankHoldMs = prop29.GetInt32();
-                if (cfg.TryGetProperty("ClockJumpHoldMs", out var prop30)) Config.ClockJumpHoldMs = prop30.GetInt32();
-                if (cfg.TryGetProperty("UnusualChangeHoldMs", out var prop31)) Config.UnusualChangeHoldMs = prop31.GetInt32();
-                if (cfg.TryGetProperty("UnsureDigitHoldMs", out var prop32)) Config.UnsureDigitHoldMs = prop32.GetInt32();
+                if (cfg.TryGetProperty("AutoThreshold", out var autoThreshold) &&
+                    (autoThreshold.ValueKind == JsonValueKind.True || autoThreshold.ValueKind == JsonValueKind.False))
+                    Config.AutoThreshold = autoThreshold.GetBoolean();
+                if (cfg.TryGetProperty("BlackLevel", out var blackLevel)) Config.BlackLevel = blackLevel.GetInt32();
+                if (cfg.TryGetProperty("WhiteLevel", out var whiteLevel)) Config.WhiteLevel = whiteLevel.GetInt32();
+                if (cfg.TryGetProperty("PixelConnectivity", out var pixelConnectivity)) Config.PixelConnectivity = pixelConnectivity.GetInt32();
+                if (cfg.TryGetProperty("ErodeLevel", out var erodeLevel)) Config.ErodeLevel = erodeLevel.GetInt32();
+                if (cfg.TryGetProperty("DilateLevel", out var dilateLevel)) Config.DilateLevel = dilateLevel.GetInt32();
+                if (cfg.TryGetProperty("ItalicCorrection", out var italicCorrection)) Config.ItalicCorrection = italicCorrection.GetInt32();
+                if (cfg.TryGetProperty("NormDigitWidth", out var normDigitWidth)) Config.NormDigitWidth = normDigitWidth.GetInt32();
+                if (cfg.TryGetProperty("NormDigitHeight", out var normDigitHeight)) Config.NormDigitHeight = normDigitHeight.GetInt32();
+                if (cfg.TryGetProperty("BinaryThresholdFloor", out var thresholdFloor)) Config.BinaryThresholdFloor = thresholdFloor.GetInt32();
+                if (cfg.TryGetProperty("AutoThresholdStrength", out var autoThresholdStrength)) Config.AutoThresholdStrength = autoThresholdStrength.GetDouble();
+                if (cfg.TryGetProperty("AutoThresholdMinContrast", out var autoThresholdMinContrast)) Config.AutoThresholdMinContrast = autoThresholdMinContrast.GetInt32();
+                if (cfg.TryGetProperty("StabilizeOutput", out var stabilizeOutput)) Config.StabilizeOutput = stabilizeOutput.GetBoolean();
+                if (cfg.TryGetProperty("ClockStepHoldMs", out var clockStepHoldMs)) Config.ClockStepHoldMs = clockStepHoldMs.GetInt32();
+                if (cfg.TryGetProperty("ValueChangeHoldMs", out var valueChangeHoldMs)) Config.ValueChangeHoldMs = valueChangeHoldMs.GetInt32();
+                if (cfg.TryGetProperty("BlankHoldMs", out var blankHoldMs)) Config.BlankHoldMs = blankHoldMs.GetInt32();
+                if (cfg.TryGetProperty("ClockJumpHoldMs", out var clockJumpHoldMs)) Config.ClockJumpHoldMs = clockJumpHoldMs.GetInt32();
+                if (cfg.TryGetProperty("UnusualChangeHoldMs", out var unusualChangeHoldMs)) Config.UnusualChangeHoldMs = unusualChangeHoldMs.GetInt32();
+                if (cfg.TryGetProperty("UnsureDigitHoldMs", out var unsureDigitHoldMs)) Config.UnsureDigitHoldMs = unsureDigitHoldMs.GetInt32();
             }
 
             // Learned digit templates
