@@ -596,22 +596,22 @@ public class DratebexVisionEngine
         int total = grayRoi.Rows * grayRoi.Cols;
         // Uses the 0.5% and 99.5% levels rather than min and max so a few hot or dead pixels do
         // not move the cut.
-        int p05 = PercentileFromHistogram(hist, total, 0.005);
+        int darkLevel = PercentileFromHistogram(hist, total, 0.005);
         int mid = PercentileFromHistogram(hist, total, 0.50);
-        int p95 = PercentileFromHistogram(hist, total, 0.995);
+        int brightLevel = PercentileFromHistogram(hist, total, 0.995);
         // Example: median 40, bright level 200 and strength 0.5 give a cut at 120.
         double strength = Math.Clamp(Config.AutoThresholdStrength, 0.1, 0.98);
         // Dark digits on a bright panel: threshold inverted below the median.
-        if (Config.FieldAutoInvert && mid - p05 > p95 - mid
-            && mid - p05 >= Config.AutoThresholdMinContrast)
+        if (Config.FieldAutoInvert && mid - darkLevel > brightLevel - mid
+            && mid - darkLevel >= Config.AutoThresholdMinContrast)
         {
-            double cut = mid - strength * (mid - p05);
+            double cut = mid - strength * (mid - darkLevel);
             Cv2.Threshold(grayRoi, binaryRoi, cut, 255, ThresholdTypes.BinaryInv);
             JoinDotMatrix(binaryRoi);
         }
-        else if (p95 - mid >= Config.AutoThresholdMinContrast)
+        else if (brightLevel - mid >= Config.AutoThresholdMinContrast)
         {
-            double cut = mid + strength * (p95 - mid);
+            double cut = mid + strength * (brightLevel - mid);
             Cv2.Threshold(grayRoi, binaryRoi, cut, 255, ThresholdTypes.Binary);
             JoinDotMatrix(binaryRoi);
         }
@@ -781,16 +781,16 @@ public class DratebexVisionEngine
                         Cv2.Rectangle(annotatedWarpedBgr, d, new Scalar(129, 185, 16), 1);
                         Cv2.Rectangle(annotatedBinaryBgr, d, new Scalar(129, 185, 16), 2);
                     }
-                    var orderedDigitsC = field.ManualDigits.OrderBy(d => d.X).ToList();
-                    for (int di = 0; di < orderedDigitsC.Count; di++)
+                    var orderedManualDigits = field.ManualDigits.OrderBy(d => d.X).ToList();
+                    for (int di = 0; di < orderedManualDigits.Count; di++)
                     {
-                        var r = ClampRect(orderedDigitsC[di], binaryImg.Size());
+                        var r = ClampRect(orderedManualDigits[di], binaryImg.Size());
                         if (r.Width < 5 || r.Height < 8) continue;
-                        string lblC = field.IsSymbol ? (field.DisplayName ?? "") : $"{field.DisplayName} #{di + 1}";
+                        string label = field.IsSymbol ? (field.DisplayName ?? "") : $"{field.DisplayName} #{di + 1}";
                         DrawInteractiveBoxOverlay(annotatedWarpedBgr, r,
-                            lblC, boxColor, thickness, isSelected, field.ReadState);
+                            label, boxColor, thickness, isSelected, field.ReadState);
                         DrawInteractiveBoxOverlay(annotatedBinaryBgr, r,
-                            lblC, boxColor, thickness, isSelected, field.ReadState);
+                            label, boxColor, thickness, isSelected, field.ReadState);
                     }
                 }
                 results[field.Name] = field.LastValidValue;
@@ -871,7 +871,7 @@ public class DratebexVisionEngine
 
             // Handle manually placed digit boxes
             var orderedDigits = field.ManualDigits.OrderBy(d => d.X).ToList();
-            var decimalTextBuilder = "";
+            var manualDigitText = "";
 
             for (int i = 0; i < orderedDigits.Count; i++)
             {
@@ -908,7 +908,7 @@ public class DratebexVisionEngine
                 // position is kept, and the slot adds no confidence or digit count.
                 if (pixelRatio < BlankDigitFill)
                 {
-                    decimalTextBuilder += " ";
+                    manualDigitText += " ";
                     continue;
                 }
 
@@ -922,18 +922,18 @@ public class DratebexVisionEngine
 
                 var (parsed, sliceConf) = RecognizeDigit(field, finalChar);
 
-                decimalTextBuilder += parsed;
+                manualDigitText += parsed;
                 totalConfidence += sliceConf;
                 minFieldConfidence = Math.Min(minFieldConfidence, sliceConf);
                 countDigits++;
             }
 
-            if (decimalTextBuilder.Length > 0)
+            if (manualDigitText.Length > 0)
             {
                 // Leading blanks are dropped because a leading digit may be unlit (e.g. " 7" for
                 // 7). A blank between digits is a gap and cannot be read, so the digits are joined
                 // and "?" is appended. Example: "1 5" becomes "15?".
-                var trimmed = decimalTextBuilder.TrimStart(' ');
+                var trimmed = manualDigitText.TrimStart(' ');
                 currentFieldStr += trimmed.Contains(' ') ? trimmed.Replace(" ", "") + "?" : trimmed;
             }
 
@@ -1059,10 +1059,10 @@ public class DratebexVisionEngine
                     var a = rawRects[i];
                     var b = rawRects[j];
                     int overlapWidth = Math.Min(a.Right, b.Right) - Math.Max(a.Left, b.Left);
-                    // Despite the name this tests x overlap. A gap of up to one pixel still
-                    // counts, so segments split by a 1 px seam join into one digit.
-                    bool isYOverlapping = overlapWidth >= -1;
-                    if (isYOverlapping)
+                    // A gap of up to one pixel still counts, so segments split by a 1 px seam join
+                    // into one digit.
+                    bool isXOverlapping = overlapWidth >= -1;
+                    if (isXOverlapping)
                     {
                         int newX = Math.Min(a.Left, b.Left);
                         int newY = Math.Min(a.Top, b.Top);
@@ -1112,7 +1112,7 @@ public class DratebexVisionEngine
     private sealed class CachedBadgeBitmap
     {
         // Built only when a badge is first drawn, so the engine's other statics load where WPF is absent.
-        public static readonly System.Windows.Media.Typeface _badgeTypeface =
+        public static readonly System.Windows.Media.Typeface BadgeTypeface =
             new(new System.Windows.Media.FontFamily("Segoe UI"),
                 System.Windows.FontStyles.Normal,
                 System.Windows.FontWeights.SemiBold,
@@ -1132,7 +1132,7 @@ public class DratebexVisionEngine
         if (!_badgeCache.TryGetValue(cacheKey, out var cached))
         {
             var ft = new System.Windows.Media.FormattedText(text,
-                System.Globalization.CultureInfo.CurrentUICulture, System.Windows.FlowDirection.LeftToRight, CachedBadgeBitmap._badgeTypeface, 12,
+                System.Globalization.CultureInfo.CurrentUICulture, System.Windows.FlowDirection.LeftToRight, CachedBadgeBitmap.BadgeTypeface, 12,
                 System.Windows.Media.Brushes.White, 1.0);
 
             bool showDot = readState != FieldReadState.Unknown;
