@@ -61,9 +61,9 @@ namespace AlreDex.Desktop.Vision
             // to bottom-left.
             double topHeight = corners[1].Y - corners[0].Y;
             double topEdge = Math.Sqrt(topWidth * topWidth + topHeight * topHeight);
-            double bottomWidth = corners[0].X - corners[3].X;
-            double bottomHeight = corners[3].Y - corners[0].Y;
-            double leftEdge = Math.Sqrt(bottomWidth * bottomWidth + bottomHeight * bottomHeight);
+            double leftWidth = corners[0].X - corners[3].X;
+            double leftHeight = corners[3].Y - corners[0].Y;
+            double leftEdge = Math.Sqrt(leftWidth * leftWidth + leftHeight * leftHeight);
             // Minimum edges of 16 horizontally and 12 vertically, in source pixels; shorter edges
             // give a map too small to read.
             if (topEdge < 16d)
