@@ -673,7 +673,7 @@ public class DratebexVisionEngine
         int cols = binaryImg.Cols;
         int rows = binaryImg.Rows;
         long step = binaryImg.Step();
-        byte* pData = (byte*)binaryImg.DataPointer;
+        byte* pData = binaryImg.DataPointer;
         foreach (var roi in field.Regions)
         {
             var rect = ClampRect(roi, new Size(cols, rows));
@@ -1183,7 +1183,7 @@ public class DratebexVisionEngine
         // the image it starts at 1 and the per-pixel bounds checks cut it off.
         int px = Math.Clamp(x, 1, Math.Max(1, cols - cached.Width - 1));
         int py = Math.Clamp(y, 1, Math.Max(1, rows - cached.Height - 1));
-        byte* dst = (byte*)dstBgr.DataPointer;
+        byte* dst = dstBgr.DataPointer;
         long dstStep = dstBgr.Step();
         byte[] src = cached.BgraPixels;
         int bw = cached.Width, bh = cached.Height;
@@ -1191,7 +1191,7 @@ public class DratebexVisionEngine
         {
             int y2 = py + yy;
             if (y2 < 0 || y2 >= rows) continue;
-            byte* rowDst = (byte*)(dst + y2 * dstStep);
+            byte* rowDst = dst + y2 * dstStep;
             int rowSrc = yy * bw * 4;
             for (int xx = 0; xx < bw; xx++)
             {
@@ -1507,7 +1507,7 @@ public class DratebexVisionEngine
             }
             else if (char.IsDigit(c))
             {
-                Draw7SegmentDigit(img, (int)(c - '0'), new Rect(xCur, start.Y, digitW, digitH), color, thickness);
+                Draw7SegmentDigit(img, c - '0', new Rect(xCur, start.Y, digitW, digitH), color, thickness);
                 xCur += digitW + 14;
             }
         }
