@@ -104,7 +104,7 @@ public static class FieldValueInterpreter
             return field.IgnoreEmptyValues ? null : "";
         }
         // A read with an unidentified glyph is held back rather than published.
-        if (rawDigits.Contains('?')) return null;  // never publish a number with a hole in it
+        if (rawDigits.Contains(UnreadableDigit)) return null;  // never publish a number with a hole in it
 
         string format = field.TimeFormat ?? "Custom";
         // Order matters: "Time (hh" and "Time (mm:ss, ss.d" must be tested before the plain "Time"
