@@ -100,7 +100,7 @@ public static class FieldValueStabilizer
         };
 
         // A reading that already disagreed with itself doesn't earn the routine hold either.
-        if (field.LastCandidateMinConfidence < 0.9 && change is not (ChangeKind.TenthsStep or ChangeKind.ClockStep))
+        if (field.LastCandidateMinConfidence < DratebexVisionEngine.SureDigitConfidence && change is not (ChangeKind.TenthsStep or ChangeKind.ClockStep))
         {
             holdMs = Math.Max(holdMs, config.UnsureDigitHoldMs);
             minFrames = Math.Max(minFrames, 4);
