@@ -1513,7 +1513,7 @@ public class DratebexVisionEngine
         }
     }
 
-    public static void Draw7SegmentDigit(Mat img, int digit, Rect box, Scalar color, int t)
+    public static void Draw7SegmentDigit(Mat img, int digit, Rect box, Scalar color, int thickness)
     {
         // Same bit order as SegmentPatterns: bit 0 top, 1 top-right, 2 bottom-right, 3 bottom, 4
         // bottom-left, 5 top-left, 6 middle.
@@ -1522,15 +1522,15 @@ public class DratebexVisionEngine
 
         int x = box.X, y = box.Y, w = box.Width, h = box.Height;
         int my = y + h / 2;
-        int pad = Math.Max(2, t / 3);
+        int pad = Math.Max(2, thickness / 3);
 
-        if ((mask & 1) != 0) Cv2.Line(img, new Point(x + pad, y), new Point(x + w - pad, y), color, t); // Top
-        if ((mask & 2) != 0) Cv2.Line(img, new Point(x + w, y + pad), new Point(x + w, my - pad), color, t); // TR
-        if ((mask & 4) != 0) Cv2.Line(img, new Point(x + w, my + pad), new Point(x + w, y + h - pad), color, t); // BR
-        if ((mask & 8) != 0) Cv2.Line(img, new Point(x + pad, y + h), new Point(x + w - pad, y + h), color, t); // Bottom
-        if ((mask & 16) != 0) Cv2.Line(img, new Point(x, my + pad), new Point(x, y + h - pad), color, t); // BL
-        if ((mask & 32) != 0) Cv2.Line(img, new Point(x, y + pad), new Point(x, my - pad), color, t); // TL
-        if ((mask & 64) != 0) Cv2.Line(img, new Point(x + pad, my), new Point(x + w - pad, my), color, t); // Mid
+        if ((mask & 1) != 0) Cv2.Line(img, new Point(x + pad, y), new Point(x + w - pad, y), color, thickness); // Top
+        if ((mask & 2) != 0) Cv2.Line(img, new Point(x + w, y + pad), new Point(x + w, my - pad), color, thickness); // TR
+        if ((mask & 4) != 0) Cv2.Line(img, new Point(x + w, my + pad), new Point(x + w, y + h - pad), color, thickness); // BR
+        if ((mask & 8) != 0) Cv2.Line(img, new Point(x + pad, y + h), new Point(x + w - pad, y + h), color, thickness); // Bottom
+        if ((mask & 16) != 0) Cv2.Line(img, new Point(x, my + pad), new Point(x, y + h - pad), color, thickness); // BL
+        if ((mask & 32) != 0) Cv2.Line(img, new Point(x, y + pad), new Point(x, my - pad), color, thickness); // TL
+        if ((mask & 64) != 0) Cv2.Line(img, new Point(x + pad, my), new Point(x + w - pad, my), color, thickness); // Mid
     }
 
     /// <summary>
