@@ -162,28 +162,28 @@ namespace AlreDex.Desktop.Services
                 Binary40Config.ShowTimeoutClockInMainTime = v40tm.GetBoolean();
             if (config.TryGetProperty("bin40_bonus_symbol", out var v40bs) && (v40bs.ValueKind == JsonValueKind.True || v40bs.ValueKind == JsonValueKind.False))
                 Binary40Config.FormatBonusAsSymbol = v40bs.GetBoolean();
-            if (config.TryGetProperty("ascii_trim_scores", out var va1) && (va1.ValueKind == JsonValueKind.True || va1.ValueKind == JsonValueKind.False))
-                AsciiConfig.TrimLeadingZerosOnScores = va1.GetBoolean();
-            if (config.TryGetProperty("ascii_trim_mins", out var va2) && (va2.ValueKind == JsonValueKind.True || va2.ValueKind == JsonValueKind.False))
-                AsciiConfig.TrimLeadingZeroOnMinutes = va2.GetBoolean();
-            if (config.TryGetProperty("ascii_last_min_dot", out var va3) && (va3.ValueKind == JsonValueKind.True || va3.ValueKind == JsonValueKind.False))
-                AsciiConfig.FormatLastMinuteWithDot = va3.GetBoolean();
-            if (config.TryGetProperty("ascii_hide_shot_aa", out var va4) && (va4.ValueKind == JsonValueKind.True || va4.ValueKind == JsonValueKind.False))
-                AsciiConfig.HideShotClockWhenAA = va4.GetBoolean();
-            if (config.TryGetProperty("ascii_hold_timeout_blink", out var va5) && (va5.ValueKind == JsonValueKind.True || va5.ValueKind == JsonValueKind.False))
-                AsciiConfig.HoldTimeoutValueOnBlink = va5.GetBoolean();
-            if (config.TryGetProperty("ascii_period_ordinal", out var va6) && (va6.ValueKind == JsonValueKind.True || va6.ValueKind == JsonValueKind.False))
-                AsciiConfig.FormatPeriodWithOrdinal = va6.GetBoolean();
-            if (config.TryGetProperty("fiba_tenths_last_min", out var vf1) && (vf1.ValueKind == JsonValueKind.True || vf1.ValueKind == JsonValueKind.False))
-                FibaConfig.ShowTenthsInLastMinute = vf1.GetBoolean();
-            if (config.TryGetProperty("fiba_shot_tenths", out var vf2) && (vf2.ValueKind == JsonValueKind.True || vf2.ValueKind == JsonValueKind.False))
-                FibaConfig.ShowShotClockTenthsUnder5Sec = vf2.GetBoolean();
-            if (config.TryGetProperty("fiba_hide_shot_zero", out var vf3) && (vf3.ValueKind == JsonValueKind.True || vf3.ValueKind == JsonValueKind.False))
-                FibaConfig.HideShotClockWhenStateZero = vf3.GetBoolean();
-            if (config.TryGetProperty("fiba_include_players", out var vf4) && (vf4.ValueKind == JsonValueKind.True || vf4.ValueKind == JsonValueKind.False))
-                FibaConfig.IncludePlayerRosters = vf4.GetBoolean();
-            if (config.TryGetProperty("fiba_timeout_in_main", out var vf5) && (vf5.ValueKind == JsonValueKind.True || vf5.ValueKind == JsonValueKind.False))
-                FibaConfig.UseTimeoutClockInMainTimeWhenActive = vf5.GetBoolean();
+            if (config.TryGetProperty("ascii_trim_scores", out var vats) && (vats.ValueKind == JsonValueKind.True || vats.ValueKind == JsonValueKind.False))
+                AsciiConfig.TrimLeadingZerosOnScores = vats.GetBoolean();
+            if (config.TryGetProperty("ascii_trim_mins", out var vatm) && (vatm.ValueKind == JsonValueKind.True || vatm.ValueKind == JsonValueKind.False))
+                AsciiConfig.TrimLeadingZeroOnMinutes = vatm.GetBoolean();
+            if (config.TryGetProperty("ascii_last_min_dot", out var valmd) && (valmd.ValueKind == JsonValueKind.True || valmd.ValueKind == JsonValueKind.False))
+                AsciiConfig.FormatLastMinuteWithDot = valmd.GetBoolean();
+            if (config.TryGetProperty("ascii_hide_shot_aa", out var vahs) && (vahs.ValueKind == JsonValueKind.True || vahs.ValueKind == JsonValueKind.False))
+                AsciiConfig.HideShotClockWhenAA = vahs.GetBoolean();
+            if (config.TryGetProperty("ascii_hold_timeout_blink", out var vahtb) && (vahtb.ValueKind == JsonValueKind.True || vahtb.ValueKind == JsonValueKind.False))
+                AsciiConfig.HoldTimeoutValueOnBlink = vahtb.GetBoolean();
+            if (config.TryGetProperty("ascii_period_ordinal", out var vapo) && (vapo.ValueKind == JsonValueKind.True || vapo.ValueKind == JsonValueKind.False))
+                AsciiConfig.FormatPeriodWithOrdinal = vapo.GetBoolean();
+            if (config.TryGetProperty("fiba_tenths_last_min", out var vftlm) && (vftlm.ValueKind == JsonValueKind.True || vftlm.ValueKind == JsonValueKind.False))
+                FibaConfig.ShowTenthsInLastMinute = vftlm.GetBoolean();
+            if (config.TryGetProperty("fiba_shot_tenths", out var vfst) && (vfst.ValueKind == JsonValueKind.True || vfst.ValueKind == JsonValueKind.False))
+                FibaConfig.ShowShotClockTenthsUnder5Sec = vfst.GetBoolean();
+            if (config.TryGetProperty("fiba_hide_shot_zero", out var vfhsz) && (vfhsz.ValueKind == JsonValueKind.True || vfhsz.ValueKind == JsonValueKind.False))
+                FibaConfig.HideShotClockWhenStateZero = vfhsz.GetBoolean();
+            if (config.TryGetProperty("fiba_include_players", out var vfip) && (vfip.ValueKind == JsonValueKind.True || vfip.ValueKind == JsonValueKind.False))
+                FibaConfig.IncludePlayerRosters = vfip.GetBoolean();
+            if (config.TryGetProperty("fiba_timeout_in_main", out var vftim) && (vftim.ValueKind == JsonValueKind.True || vftim.ValueKind == JsonValueKind.False))
+                FibaConfig.UseTimeoutClockInMainTimeWhenActive = vftim.GetBoolean();
             if (config.TryGetProperty("serial_rts", out var rts) && (rts.ValueKind == JsonValueKind.True || rts.ValueKind == JsonValueKind.False))
                 SerialAssertRts = rts.GetBoolean();
 
