@@ -305,7 +305,7 @@ namespace AlreDex.Desktop.Services
         private string _lastNonEmptyAwayTimeout = "0";
 
         // Fired once per successfully decoded packet (after the new field values
-        // are committed). Lets a runtime observer — see HockeyDataAgent — watch the
+        // are committed). Lets a runtime observer — such as the main window — watch the
         // raw data flow without this class needing to know about any specific
         // consumer. Fires on the reader thread, not the UI thread; subscribers
         // must marshal to the dispatcher themselves.
