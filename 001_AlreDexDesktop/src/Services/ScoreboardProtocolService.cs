@@ -154,8 +154,7 @@ namespace AlreDex.Desktop.Services
         public string ComPortName { get; set; } = "COM1";
         public int BaudRate { get; set; } = 115200;
         /// <summary>Host (console IP) for TcpClient, local bind address for
-        /// TcpServer, destination offset for UdpUnicast, local bind for
-        /// UdpListener.</summary>
+        /// TcpServer, local bind for UdpListener.</summary>
         public string NetworkHost { get; set; } = "0.0.0.0";
         public int NetworkPort { get; set; } = DefaultNetworkPort;
 
@@ -233,8 +232,8 @@ namespace AlreDex.Desktop.Services
         public string DetectedSubProtocolName { get; private set; } = "";
         public long ReceivedPacketsCount { get; private set; }
 
-        // Raw bytes of the most recent decoded frame, unredacted — used by the LOG
-        // tab's DebugFrameDump under the default mode. LastRawPacket can't serve this
+        // Raw bytes of the most recent decoded frame, unredacted — used by the custom
+        // protocol's rule learning. LastRawPacket can't serve this
         // purpose because it's a lossy string that both substitutes spaces for
         // non-printable bytes and redacts the FIBA matchId/session tokens, neither of
         // which should reach a log file.
@@ -296,8 +295,7 @@ namespace AlreDex.Desktop.Services
                 });
         }
 
-        // Last non-empty per-bar timeout digits, retained across frames (mirrors
-        // _lastHome/_lastAway in the coordinate models).
+        // Last non-empty per-bar timeout digits, retained across frames.
         private string _lastNonEmptyHomeTimeout = "0";
         /// <summary>
         /// Starts at "0" so a bar reads zero timeouts until a frame carries a non-empty value.

@@ -4,7 +4,7 @@ namespace AlreDex.Desktop.Vision;
 
 /// <summary>
 /// Decides when a changed OCR reading earns the right to replace what a field has been
-/// publishing. Raw reads (<see cref="DratebexFieldRegion.LastPreprocessedOcrText"/>) are kept for
+/// publishing. Raw reads (<see cref="DratebexFieldRegion.LastCandidate"/>) are kept for
 /// inspection elsewhere; this owns the published <see cref="DratebexFieldRegion.LastValidValue"/>.
 ///
 /// A clock's tenths glide needs no waiting, and a one-second tick only a short hold; larger
