@@ -88,6 +88,11 @@ internal sealed class HttpRecorder : IDisposable
                 }
             }
         });
+        // One answered request before a test sends: the outputs give each request 1.5 s, which a
+        // loaded machine can spend on starting the listener loop and the HTTP stack alone.
+        using (var probe = new HttpClient())
+            probe.GetAsync($"http://{Address}/").GetAwaiter().GetResult().Dispose();
+        Requests.Clear();
     }
 
     /// <summary>"127.0.0.1:port", as an operator types it.</summary>

@@ -304,10 +304,13 @@ public sealed class ScoreboardOutputTests : IDisposable
     public async Task ThrottleHoldsBackCallsCloserThanAQuarterSecondUnlessForced()
     {
         var channel = Add(ScoreboardOutputType.TxtFile, "board.txt");
+        // A first send, so the two timed calls below do not also pay for building the first payloads.
+        await _outputs.DispatchIfNeededAsync(Fields("6"), forceSend: true);
+        await Task.Delay(260);
 
         Assert.True(await _outputs.DispatchIfNeededAsync(Fields()));
         Assert.False(await _outputs.DispatchIfNeededAsync(Fields("8")));
-        await Loopback.WaitFor(() => channel.SentPacketsCount == 1);
+        await Loopback.WaitFor(() => channel.SentPacketsCount == 2);
         Assert.Contains("HomeScore=7", File.ReadAllLines(Path.Combine(_dir, "board.txt")));
 
         Assert.True(await _outputs.DispatchIfNeededAsync(Fields("9"), forceSend: true));
